@@ -1,0 +1,11 @@
+namespace CALVOLOR.D2xx.WinRT.Device
+{
+    enum DataBits
+    { 
+        /// <summary>
+        /// BITS_8 follows on as 8, so each value is the literal bit count.
+        /// </summary>
+        BITS_7 = 7,
+        BITS_8
+    }
+}

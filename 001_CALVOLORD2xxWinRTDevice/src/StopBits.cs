@@ -1,0 +1,11 @@
+namespace CALVOLOR.D2xx.WinRT.Device
+{
+    enum StopBits
+    {
+        /// <summary>
+        /// One stop bit is 0 and two is 2, so 1 is never used.
+        /// </summary>
+        BITS_1,
+        BITS_2 = 2
+    }
+}
