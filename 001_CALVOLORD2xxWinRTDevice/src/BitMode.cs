@@ -3,7 +3,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
     /// <summary>
     /// Each mode is a separate bit, while RESET is zero and so means no mode bit set.
     /// </summary>
-    enum BitMode : uint
+    public enum BitMode : uint
     {
         RESET = 0,
         ASYNC_BITBANG = (1 << 0),

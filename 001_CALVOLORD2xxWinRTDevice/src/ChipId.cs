@@ -39,8 +39,8 @@ namespace CALVOLOR.D2xx.WinRT.Device
 
             // The low word is read before the high word. A failed read faults the returned
             // operation, and id keeps its previous value.
-            idl = await ee.ReadWord((uint)CHIP_ID.LOW);
-            idh = await ee.ReadWord((uint)CHIP_ID.HIGH);
+            idl = await ee.ReadWord((ushort)CHIP_ID.LOW);
+            idh = await ee.ReadWord((ushort)CHIP_ID.HIGH);
 
             //
             // Compose the ChipId

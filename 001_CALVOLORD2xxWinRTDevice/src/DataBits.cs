@@ -1,6 +1,6 @@
 namespace CALVOLOR.D2xx.WinRT.Device
 {
-    enum DataBits
+    public enum DataBits
     { 
         /// <summary>
         /// BITS_8 follows on as 8, so each value is the literal bit count.

@@ -20,7 +20,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
 
         protected UsbDevice usbDevice;
         protected ControlRequest controlRequest;
-        protected BulkRequest bulkRequest;
+        protected CalvolorBulkChannel bulkRequest;
         protected bool isOpen;
         protected UsbBulkInPipe usbBulkIn;
         protected UsbBulkOutPipe usbBulkOut;
@@ -121,6 +121,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
                 // FTDeviceInfoNode, otherwise the cast yields null and the call throws.
                 isOpen = value;
                 (DeviceInfoNode as FTDeviceInfoNode).IsOpen = value;
+                OnPropertyChanged("IsOpen");
             }
         }
 
@@ -232,7 +233,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
                 return null;
             }
 
-            bulkRequest = new BulkRequest(usbBulkIn, usbBulkOut);
+            bulkRequest = new CalvolorBulkChannel(usbBulkIn, usbBulkOut);
 
             if (bulkRequest == null)
             {
@@ -697,8 +698,8 @@ namespace CALVOLOR.D2xx.WinRT.Device
 
                 await controlRequest.FtVendorRequest
                 (
-                    UsbTransferDirection.Out,
-                    (byte)VENDOR_REQUEST.SET_BIT_MODE,
+                    UsbTransferDirection.In,
+                    (byte)VENDOR_REQUEST.GET_BIT_MODE,
                     0,
                     (uint)InterfaceId,
                     1,
@@ -1057,7 +1058,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
 
             ushort checkSum = 0xAAAA;
             ushort word = 0;
-            uint writeToCheckSum = eeprom.EepromSize - 1;
+            uint writeToCheckSum = (uint)(eeprom.EepromSize - 1);
 
             //Generate checksum
             for (ushort addr = 0; addr < writeToCheckSum; addr++)
@@ -1098,7 +1099,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
             return Task.Run(async () =>
             {
                 if (!eeprom.EepromConnected)
-                    return 0;
+                    return (ushort)0;
 
                 var manStart = await FindUserAreaStart();
                 // Subtracts one more word because the last word holds the checksum and must not be
@@ -1122,6 +1123,12 @@ namespace CALVOLOR.D2xx.WinRT.Device
             if (tmp == 0)
             {
                 tmp = await EepromReadWordAsync(0x8);
+            }
+
+            // A 64-word memory stores the pointer with 0x80 added (see SetStringDescriptor).
+            if (eeprom.EepromSize == 64)
+            {
+                tmp -= 0x80;
             }
 
             // Low byte holds a length in bytes and high byte a byte address; both are halved into

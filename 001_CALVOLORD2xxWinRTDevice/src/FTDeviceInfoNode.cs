@@ -38,10 +38,8 @@ namespace CALVOLOR.D2xx.WinRT.Device
         /// </summary>
         public bool IsOpen 
         {
-            // The accessors do not call OnPropertyChanged, so setting IsOpen raises no
-            // PropertyChanged event.
             get { return isOpen; }
-            set { isOpen = value; }
+            set { isOpen = value; OnPropertyChanged("IsOpen"); }
         }
 
         /// <summary>

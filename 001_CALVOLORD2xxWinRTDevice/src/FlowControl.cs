@@ -3,7 +3,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
     /// <summary>
     /// Each mode sits in its own bit from bit 8 up, leaving the low byte free.
     /// </summary>
-    enum FlowControl
+    public enum FlowControl
     {
         NONE        = 0x0,
         RTS_CTS     = 0x1 << 8,

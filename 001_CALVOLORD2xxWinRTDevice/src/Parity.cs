@@ -3,7 +3,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
     /// <summary>
     /// Values run from 0 to 4 in declaration order, so reordering changes them.
     /// </summary>
-    enum Parity
+    public enum Parity
     {
         NONE,
         ODD,

@@ -1,6 +1,6 @@
 namespace CALVOLOR.D2xx.WinRT.Device
 {
-    enum StopBits
+    public enum StopBits
     {
         /// <summary>
         /// One stop bit is 0 and two is 2, so 1 is never used.

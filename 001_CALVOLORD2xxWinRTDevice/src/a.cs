@@ -2,9 +2,6 @@ using System;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.ApplicationModel;
 using Windows.Foundation;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Graphics.Display;
-using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Data;
 
 namespace CALVOLOR.D2xx.WinRT.Device
@@ -26,6 +23,13 @@ namespace CALVOLOR.D2xx.WinRT.Device
 		UInt32 GetBaudRate();
 		IAsyncOperation<Boolean> SetBreakOnAsync();
 		IAsyncOperation<Boolean> SetBreakOffAsync();
+		IAsyncOperation<Boolean> SetDataCharacteristicsAsync(DataBits wordLength, StopBits stopBits, Parity parity);
+		DataBits GetWordLength();
+		StopBits GetStopBits();
+		Parity GetParity();
+		IAsyncOperation<Boolean> SetFlowControlAsync(FlowControl flowCtrl, byte xOn, byte xOff);
+		FlowControl GetFlowControl();
+		IAsyncOperation<Boolean> SetBitModeAsync(BitMode mode, byte mask);
 		/// <summary>
 		/// Both timeouts are 16-bit, so the largest value either can take is 65535.
 		/// </summary>

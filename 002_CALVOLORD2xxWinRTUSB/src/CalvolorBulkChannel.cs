@@ -7,9 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Usb;
 using Windows.Foundation;
-using Windows.Foundation.Collections;
 using Windows.Storage.Streams;
 using Windows.System.Threading;
+using ThreadPool = Windows.System.Threading.ThreadPool;
 using Windows.UI.Core;
 
 
@@ -117,7 +117,14 @@ namespace CALVOLOR.D2xx.WinRT.USB {
                   var buf = this.buffers[i];
                   await buf.Acquire();
 
-                  if(IssueBulkIn(buf)) {
+                  // StopInTask pauses the loop by holding BulkInLock; it is held around each
+                  // fetch, never across an await.
+                  bool fetched;
+                  lock(this.BulkInLock) {
+                     fetched = IssueBulkIn(buf);
+                  }
+
+                  if(fetched) {
                      buf.SignalProcessTask();
 
                      ++i;

@@ -184,11 +184,13 @@ namespace CALVOLOR.D2xx.WinRT.USB
     [global::Windows.Foundation.Metadata.ActivatableAttribute(typeof(global::CALVOLOR.D2xx.WinRT.USB.IControlRequestFactory), 16908288)]
     public sealed class ControlRequest : global::Windows.Foundation.IClosable, global::CALVOLOR.D2xx.WinRT.USB.IControlRequestClass, global::Windows.Foundation.IStringable
     {
-        public extern ControlRequest([global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbDevice dev);
-        public extern void Close();
-        public extern global::Windows.Foundation.IAsyncOperation<bool> FtVendorRequest([global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbTransferDirection dir, [global::System.Runtime.InteropServices.In] int vendorRequest, [global::System.Runtime.InteropServices.In] uint wValue, [global::System.Runtime.InteropServices.In] uint wIndex, [global::System.Runtime.InteropServices.In] uint wLength, [global::System.Runtime.InteropServices.In] global::Windows.Storage.Streams.IBuffer buf);
-        public extern global::Windows.Foundation.IAsyncOperation<global::Windows.Storage.Streams.IBuffer> GetDeviceDescriptor();
-        public extern global::Windows.Foundation.IAsyncOperation<string> GetStringDescriptor([global::System.Runtime.InteropServices.In] uint index);
-        extern string global::Windows.Foundation.IStringable.ToString();
+        private readonly global::CALVOLOR.D2xx.WinRT.USB.ControlRequestImpl impl;
+
+        public ControlRequest([global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbDevice dev) { impl = new global::CALVOLOR.D2xx.WinRT.USB.ControlRequestImpl(dev); }
+        public void Close() { impl.Dispose(); }
+        public global::Windows.Foundation.IAsyncOperation<bool> FtVendorRequest([global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbTransferDirection dir, [global::System.Runtime.InteropServices.In] int vendorRequest, [global::System.Runtime.InteropServices.In] uint wValue, [global::System.Runtime.InteropServices.In] uint wIndex, [global::System.Runtime.InteropServices.In] uint wLength = 0, [global::System.Runtime.InteropServices.In] global::Windows.Storage.Streams.IBuffer buf = null) { return impl.FtVendorRequest(dir, vendorRequest, wValue, wIndex, wLength, buf); }
+        public global::Windows.Foundation.IAsyncOperation<global::Windows.Storage.Streams.IBuffer> GetDeviceDescriptor() { return impl.GetDeviceDescriptor(); }
+        public global::Windows.Foundation.IAsyncOperation<string> GetStringDescriptor([global::System.Runtime.InteropServices.In] uint index) { return impl.GetStringDescriptor(index); }
+        string global::Windows.Foundation.IStringable.ToString() { return ToString(); }
     }
 }

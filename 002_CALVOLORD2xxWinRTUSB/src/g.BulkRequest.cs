@@ -56,22 +56,24 @@ namespace CALVOLOR.D2xx.WinRT.USB
     [global::Windows.Foundation.Metadata.ActivatableAttribute(typeof(global::CALVOLOR.D2xx.WinRT.USB.IBulkRequestFactory), 16908288)]
     public sealed class BulkRequest : global::Windows.Foundation.IClosable, global::CALVOLOR.D2xx.WinRT.USB.IBulkRequestClass, global::Windows.Foundation.IStringable
     {
+        private readonly global::CALVOLOR.D2xx.WinRT.USB.CalvolorBulkChannel impl;
+
         // Method(s) from implemented interface(s):
-        public extern bool Purge([global::System.Runtime.InteropServices.In] bool rx, [global::System.Runtime.InteropServices.In] bool tx);
-        public extern global::Windows.Foundation.IAsyncOperation<uint> Read([global::System.Runtime.InteropServices.Out] [global::System.Runtime.InteropServices.WindowsRuntime.WriteOnlyArrayAttribute] byte[] buf, [global::System.Runtime.InteropServices.In] uint length);
-        public extern bool RestartInTask();
-        public extern bool SetTimeouts([global::System.Runtime.InteropServices.In] ushort readTimeout, [global::System.Runtime.InteropServices.In] ushort writeTimeout);
-        public extern bool StartInTask();
-        public extern bool StopInTask();
-        public extern global::Windows.Foundation.IAsyncOperation<uint> Write([global::System.Runtime.InteropServices.In] [global::System.Runtime.InteropServices.WindowsRuntime.ReadOnlyArrayAttribute] byte[] buf, [global::System.Runtime.InteropServices.In] uint length);
+        public bool Purge([global::System.Runtime.InteropServices.In] bool rx, [global::System.Runtime.InteropServices.In] bool tx) { return impl.Purge(rx, tx); }
+        public global::Windows.Foundation.IAsyncOperation<uint> Read([global::System.Runtime.InteropServices.Out] [global::System.Runtime.InteropServices.WindowsRuntime.WriteOnlyArrayAttribute] byte[] buf, [global::System.Runtime.InteropServices.In] uint length) { return impl.Read(buf, length); }
+        public bool RestartInTask() { return impl.RestartInTask(); }
+        public bool SetTimeouts([global::System.Runtime.InteropServices.In] ushort readTimeout, [global::System.Runtime.InteropServices.In] ushort writeTimeout) { return impl.SetTimeouts(readTimeout, writeTimeout); }
+        public bool StartInTask() { return impl.StartInTask(); }
+        public bool StopInTask() { return impl.StopInTask(); }
+        public global::Windows.Foundation.IAsyncOperation<uint> Write([global::System.Runtime.InteropServices.In] [global::System.Runtime.InteropServices.WindowsRuntime.ReadOnlyArrayAttribute] byte[] buf, [global::System.Runtime.InteropServices.In] uint length) { return impl.Write(buf, length); }
 
-        public extern void Close();
+        public void Close() { impl.Dispose(); }
 
-        extern string Windows.Foundation.IStringable.ToString();
+        string Windows.Foundation.IStringable.ToString() { return ToString(); }
 
         /// <summary>
         /// Builds a request over the given bulk IN and OUT pipes.
         /// </summary>
-        public extern BulkRequest([global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbBulkInPipe usbBulkIn, [global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbBulkOutPipe usbBulkOut);
+        public BulkRequest([global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbBulkInPipe usbBulkIn, [global::System.Runtime.InteropServices.In] global::Windows.Devices.Usb.UsbBulkOutPipe usbBulkOut) { impl = new global::CALVOLOR.D2xx.WinRT.USB.CalvolorBulkChannel(usbBulkIn, usbBulkOut); }
     }
 }

@@ -64,7 +64,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
         /// </summary>
         /// <param name="location">EEPROM location size type has been read from.</param>
         /// <returns>EEPROM size.</returns>
-        public virtual async Task<uint> GetEepromSize(ushort location)
+        public virtual async Task<uint> GetEepromSize(ushort location = 0)
         {
             ushort val;
   
@@ -183,16 +183,16 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
 
         /// <summary>
         /// Write the EEPRom with data array.
-        /// Array index is the offset address starting with zero.
+        /// Array index 0 is written at startAddress.
         /// </summary>
         /// <param name="rawData">EEPROM data to write to EEPROM</param>
         /// <returns>True is writen</returns>
         public async Task<bool> WriteEeprom(ushort[] rawData, ushort startAddress, ushort endAddress)
         {
-            // Unlike Read, the array index equals the chip offset, so rawData must be at least
-            // endAddress long. Write results are ignored and the method always returns true.
+            // As in Read, the array is indexed from 0. Write results are ignored and the method
+            // always returns true.
             for (ushort i = startAddress; i < endAddress; i++)
-                await WriteWord(i, rawData[i]);
+                await WriteWord(i, rawData[i - startAddress]);
             return true;
         }
         

@@ -7,6 +7,13 @@ using Windows.Storage.Streams;
 namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
 {
     /// <summary>
+    /// Runtime interface of the FT2232D EEPROM data class.
+    /// </summary>
+    internal interface IFT2232D_EEPROMClass
+    {
+    }
+
+    /// <summary>
     /// Holds programaming data / options.
     /// </summary>
     internal sealed class Ft2232DEepromData : IFT_EEPROM, IFT2232D_EEPROMClass
@@ -65,6 +72,36 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
         /// Gets or sets USB version.
         /// </summary>
         public UsbVersion UsbVersion { get; set; }
+
+        /// <summary>
+        /// Gets or sets the mode of channel A.
+        /// </summary>
+        public FT2232D.ChannelMode A_DeviceInterface { get; set; }
+
+        /// <summary>
+        /// Gets or sets flag to load the virtual COM port driver on channel A. True to enable.
+        /// </summary>
+        public bool A_LoadVCP { get; set; }
+
+        /// <summary>
+        /// Gets or sets flag for high-current I/O on channel A. True to enable.
+        /// </summary>
+        public bool A_HighIO { get; set; }
+
+        /// <summary>
+        /// Gets or sets the mode of channel B.
+        /// </summary>
+        public FT2232D.ChannelMode B_DeviceInterface { get; set; }
+
+        /// <summary>
+        /// Gets or sets flag to load the virtual COM port driver on channel B. True to enable.
+        /// </summary>
+        public bool B_LoadVCP { get; set; }
+
+        /// <summary>
+        /// Gets or sets flag for high-current I/O on channel B. True to enable.
+        /// </summary>
+        public bool B_HighIO { get; set; }
 
     }
 }

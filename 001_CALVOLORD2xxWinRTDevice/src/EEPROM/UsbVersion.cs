@@ -2,7 +2,7 @@ using System;
 
 namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
 {
-    enum UsbVersion
+    public enum UsbVersion
     {
         /// <summary>
         /// This works out as 0x200, matching USB_11's 0x110 layout of major and minor version.

@@ -43,7 +43,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232D {
             uint divisor = 0;
             uint subdivisor = 0;
 
-            if (!CalculateBaudDivisor(baudRate, ref divisor, ref divisor)) {
+            if (!CalculateBaudDivisor(baudRate, ref divisor, ref subdivisor)) {
                 return false;
             }
 
@@ -71,7 +71,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232D {
                 wValue |= ((uint)mode) << 8;
                 wValue |= (mask & 0xffu);
                 wIndex = (uint)this.InterfaceId;
-                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 4, wValue, wIndex, 0, null);
+                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BIT_MODE, wValue, wIndex, 0, null);
             }).AsAsyncOperation();
         }
 

@@ -23,7 +23,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232H
 
         /// <summary>
         /// Checks that the device is open before starting work. The result is false when the mode
-        /// is not allowed for this channel; otherwise it is the outcome of vendor request 4.
+        /// is not allowed for this channel; otherwise it is the outcome of the SET_BIT_MODE request.
         /// </summary>
         public override IAsyncOperation<bool> SetBitModeAsync(BitMode mode, byte mask)
         {
@@ -48,7 +48,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232H
                 // interface.
                 wIndex = (uint)InterfaceId;
 
-                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 4, wValue, wIndex);
+                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BIT_MODE, wValue, wIndex);
             }).AsAsyncOperation();
         }
 

@@ -99,7 +99,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232BM
 					wValue |= (uint)(mask & 0xff);
 					wIndex = (uint)InterfaceId;
 
-					return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 4, wValue, wIndex, 0, null);
+					return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BIT_MODE, wValue, wIndex, 0, null);
 				}
 
 				return false;
@@ -112,7 +112,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232BM
 
 		protected override IFT_EEPROM ParseEepromData(ushort[] data)
 		{
-			EepromData ee = new EepromData();
+			GenericEepromData ee = new GenericEepromData();
 
 			ee.VendorID = data[1];
 			ee.ProductID = data[2];
@@ -150,7 +150,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232BM
 			try
 			{
 				// The generated image never exceeds 256 words, even if a larger size was reported.
-				uint eepromSize = eeprom.EepromSize < 256 ? eeprom.EepromSize : 256;
+				uint eepromSize = (uint)(eeprom.EepromSize < 256 ? eeprom.EepromSize : 256);
 
 				ushort[] eepromData = new ushort[eepromSize];
 

@@ -63,7 +63,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232H
                 //
                 // set bit mode on the device
                 //
-                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 4, wValue, wIndex, 0, null);
+                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BIT_MODE, wValue, wIndex, 0, null);
             }).AsAsyncOperation();
 
         }

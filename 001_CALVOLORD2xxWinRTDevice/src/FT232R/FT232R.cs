@@ -141,7 +141,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
                 wIndex = (uint)InterfaceId;
 
                 return await controlRequest.FtVendorRequest(
-                    UsbTransferDirection.Out, 4, wValue, wIndex);
+                    UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BIT_MODE, wValue, wIndex);
             }).AsAsyncOperation();
         }
 
@@ -163,7 +163,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
             // The last of the EepromSize words holds the checksum, so the loop writes only the
             // words before it. With EepromSize 64, words 0 to 62 carry data and word 63 gets the
             // checksum. A data array shorter than size words throws IndexOutOfRangeException.
-            uint size = eeprom.EepromSize-1;
+            uint size = (uint)(eeprom.EepromSize-1);
             byte latencyTime = await GetLatencyTimerAsync();
             bool status;
 

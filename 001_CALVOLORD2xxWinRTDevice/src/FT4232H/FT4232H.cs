@@ -77,8 +77,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT4232H
                 // interface.
                 wIndex = (uint)InterfaceId;
 
-                // Vendor request 4 carries no data stage; its success flag is the method's result.
-                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 4, wValue, wIndex, 0, null).AsTask().ConfigureAwait(false);
+                // The SET_BIT_MODE request carries no data stage; its success flag is the method's result.
+                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BIT_MODE, wValue, wIndex, 0, null).AsTask().ConfigureAwait(false);
             }).AsAsyncOperation();
         }
 

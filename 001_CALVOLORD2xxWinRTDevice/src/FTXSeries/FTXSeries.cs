@@ -96,7 +96,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
         {
             uint baseDivisor = 0;
             uint bestDivisor = 0;
-            bool result = CalculateBaudDivisor(baudRate, ref baseDivisor, ref baseDivisor);
+            bool result = CalculateBaudDivisor(baudRate, ref baseDivisor, ref bestDivisor);
 
             if (!result)
             {
@@ -137,7 +137,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 wIndex = (uint)this.InterfaceId;
 
                 return await controlRequest.FtVendorRequest(Windows.Devices.Usb.UsbTransferDirection.Out, 
-                                                            4,
+                                                            (byte)VENDOR_REQUEST.SET_BIT_MODE,
                                                             wValue,
                                                             wIndex,
                                                             0);
@@ -487,7 +487,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
             ushort address = 0;
             ushort scramble = 0;
 
-            uint lastAddress = eeprom.EepromSize - 1;
+            uint lastAddress = (uint)(eeprom.EepromSize - 1);
 
             // Only words 0 to 17 and 64 to 126 are written and folded into the key. Words 18 to 63
             // belong to the user area and are never touched here. The last word, 127 for a

@@ -1,63 +1,72 @@
 using System;
+using System.Collections.Generic;
 using Windows.Foundation;
 
 namespace CALVOLOR.D2xx.WinRT
 {
     /// <summary>
-    /// Entry point for finding and opening devices; each Open method returns whatever the USB layer
-    /// hands back, with no extra checks here.
+    /// Instance members shared by FTManager and the FTManager2 it hands them to.
     /// </summary>
-    public sealed class FTManager
+    internal interface IFTManagerClass
     {
-        /// <summary>
-        /// Always reports success and ignores both IDs, so no vendor or product filter is changed.
-        /// </summary>
+        IList<Device.IFTDeviceInfoNode> GetDeviceList();
+        Device.IFTDevice OpenByDescription(String description);
+        Device.IFTDevice OpenBySerialNumber(String serialNumber);
+        Device.IFTDevice OpenByDeviceID(String id);
+    }
+
+    /// <summary>
+    /// Entry point for finding and opening devices; each call is handed to FTManager2.
+    /// </summary>
+    public sealed class FTManager : IFTManagerClass
+    {
+        private readonly FTManager2 manager = new FTManager2();
+
         public static bool AddVIDPID(uint vendorId, uint productId)
         {
-            return true;
+            return FTManager2.AddVIDPID(vendorId, productId);
         }
 
         public static string GetLibraryVersion()
         {
-            return "1.1.23.1";
+            return FTManager2.GetLibraryVersion();
         }
 
-        /// <summary>
-        /// Matching and the result when nothing matches are decided by the USB layer, not here.
-        /// </summary>
+        public IList<Device.IFTDeviceInfoNode> GetDeviceList()
+        {
+            return manager.GetDeviceList();
+        }
+
         public Device.IFTDevice OpenBySerialNumber(String serialNumber)
         {
-            Device.FTDevice _ftDevice;
+            Device.IFTDevice _ftDevice;
 
-            _ftDevice = USB.FTUSBDevice.OpenBySerialNumber(serialNumber);
+            _ftDevice = manager.OpenBySerialNumber(serialNumber);
 
             return _ftDevice;
         }
 
         public Device.IFTDevice OpenByDescription(String description)
         {
-            Device.FTDevice _ftDevice;
+            Device.IFTDevice _ftDevice;
 
-            _ftDevice = USB.FTUSBDevice.OpenByDescription(description);
+            _ftDevice = manager.OpenByDescription(description);
 
             return _ftDevice;
         }
 
         public Device.IFTDevice OpenByDeviceID(String id)
         {
-            Device.FTDevice _ftDevice;
+            Device.IFTDevice _ftDevice;
 
-            _ftDevice = USB.FTUSBDevice.OpenByDeviceID(id);
+            _ftDevice = manager.OpenByDeviceID(id);
 
             return _ftDevice;
         }
 
-        /// <summary>
-        /// Always reports success without removing anything, mirroring AddVIDPID.
-        /// </summary>
         public static bool RemoveVIDPID(uint vendorId, uint productId)
         {
-            return true;
+            return FTManager2.RemoveVIDPID(vendorId, productId);
         }
     }
 }
