@@ -470,6 +470,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
                 value = (uint)(xOff << 8);
                 value |= (uint)xOn;
             }
+            FlowControl = flowCtrl;
 
             return Task.Run(async () =>
             {
