@@ -33,21 +33,15 @@ namespace Windows.UI.Core
     public sealed class CoreDispatcher
     {
         /// <summary>
-        /// Runs the handler before it returns; the action carries what the handler threw.
+        /// Runs the handler before it returns.
         /// </summary>
         public IAsyncAction RunAsync(CoreDispatcherPriority priority, DispatchedHandler agileCallback)
         {
-            Task<object> ran;
-            try
+            return AsyncInfo<object>.RunInline(() =>
             {
                 agileCallback();
-                ran = Task.FromResult<object>(null);
-            }
-            catch (Exception e)
-            {
-                ran = Task.FromException<object>(e);
-            }
-            return new AsyncInfo<object>(token => ran);
+                return null;
+            });
         }
     }
 }

@@ -40,6 +40,23 @@ namespace Windows.Foundation
 
         internal Task<TResult> Task { get; }
 
+        /// <summary>
+        /// Runs the work before it returns; the operation carries its result or what it threw.
+        /// </summary>
+        internal static AsyncInfo<TResult> RunInline(Func<TResult> work)
+        {
+            Task<TResult> done;
+            try
+            {
+                done = global::System.Threading.Tasks.Task.FromResult(work());
+            }
+            catch (Exception e)
+            {
+                done = global::System.Threading.Tasks.Task.FromException<TResult>(e);
+            }
+            return new AsyncInfo<TResult>(token => done);
+        }
+
         internal Task<TResult> AsTask(CancellationToken token)
         {
             // A completed operation keeps its result whatever the token says.

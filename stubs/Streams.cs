@@ -88,11 +88,11 @@ namespace Windows.Storage.Streams
         {
             var bytes = pending;
             pending = new byte[0];
-            return Task.Run(() =>
+            return AsyncInfo<uint>.RunInline(() =>
             {
                 channel.Receive(bytes);
                 return (uint)bytes.Length;
-            }).AsAsyncOperation();
+            });
         }
     }
 }

@@ -824,6 +824,11 @@ namespace CALVOLOR.D2xx.WinRT.Device
 
             for (int i = 0; i < (int)eeprom.EepromSize; i++)
             {
+                // The X series keeps its user area, words 18 to 63, out of the checksum.
+                if (i == 18 && this is FTXSeries.FTXSeries)
+                {
+                    i = 64;
+                }
                 checkSum = (UInt16)(checkSum ^ data[i]);
 
                 if ((checkSum & 0x8000) > 0)
@@ -885,7 +890,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
             else
                 ee.SelfPowered = false;
 
-            if ((ucBuf & (ushort)0x80) == 0x80)
+            if ((ucBuf & (ushort)0x20) == 0x20)
                 ee.RemoteWakeupEnable = true;
             else
                 ee.RemoteWakeupEnable = false;

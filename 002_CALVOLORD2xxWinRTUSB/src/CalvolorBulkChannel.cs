@@ -118,10 +118,10 @@ namespace CALVOLOR.D2xx.WinRT.USB {
                   await buf.Acquire();
 
                   // StopInTask pauses the loop by holding BulkInLock; it is held around each
-                  // fetch, never across an await.
+                  // fetch, never across an await. Dispose releases it once the tasks are cancelled.
                   bool fetched;
                   lock(this.BulkInLock) {
-                     fetched = IssueBulkIn(buf);
+                     fetched = !this.cancellationTokenTasks.Token.IsCancellationRequested && IssueBulkIn(buf);
                   }
 
                   if(fetched) {
@@ -439,6 +439,7 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
          this.mainBuffer.Dispose();
          this.bulkInFullSem.Dispose();
+         this.RestartInTask();
       }
 
    }

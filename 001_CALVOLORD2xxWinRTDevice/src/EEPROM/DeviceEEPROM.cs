@@ -68,13 +68,14 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
         {
             ushort val;
   
+            EepromConnected = true;
+
             // A non-zero size is cached from an earlier probe, so detection and the marker write
             // run only once per instance.
             if (EepromSize != 0)
                 return EepromSize;
 
             /* Issue a dummy command to find what silicon we are dealing with */
-            EepromConnected = true;
 
             // dummy read for every EEPROM type
             val = await ReadWord(location);
@@ -104,8 +105,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
                     return 128;
 
                 default:
-                    uint size = await GetBlankEepromSize();
-                    return size;
+                    EepromSize = (ushort)await GetBlankEepromSize();
+                    return EepromSize;
             };
         }
 
