@@ -137,11 +137,7 @@ namespace StandIn
                     (byte)VendorId, (byte)(VendorId >> 8), (byte)ProductId, (byte)(ProductId >> 8),
                     (byte)BcdDevice, (byte)(BcdDevice >> 8), StringIndex(0), StringIndex(1), StringIndex(2), 1 };
             }
-            if (type == 3 && index == 0)
-            {
-                return new byte[] { 4, 3, 0x09, 0x04 };
-            }
-            if (type == 3 && index <= 3 && Strings[index - 1] != null)
+            if (type == 3 && index >= 1 && index <= 3 && Strings[index - 1] != null)
             {
                 var text = Encoding.Unicode.GetBytes(Strings[index - 1]);
                 return new byte[] { (byte)(text.Length + 2), 3 }.Concat(text).ToArray();
@@ -160,6 +156,7 @@ namespace StandIn
         private readonly Queue<byte> received = new Queue<byte>();
         private readonly SemaphoreSlim arrived = new SemaphoreSlim(0);
         private bool dtr, rts;
+        private byte latencyTimer = 16;
 
         internal SimulatedChannel(SimulatedChip chip, int number)
         {
@@ -175,8 +172,6 @@ namespace StandIn
         /// The pin byte that GET_BIT_MODE returns, as a test sets it.
         /// </summary>
         public byte Pins { get; set; }
-
-        public byte LatencyTimer { get; private set; } = 16;
 
         internal uint MaxPacketSize => Chip.MaxPacketSize;
 
@@ -208,7 +203,7 @@ namespace StandIn
                     lock (Chip.Memory) word = Chip.Memory[setup.Index % Chip.Memory.Length];
                     return new byte[] { (byte)word, (byte)(word >> 8) };
                 case 0x0A:
-                    return new byte[] { LatencyTimer };
+                    return new byte[] { latencyTimer };
                 case 0x0C:
                     return new byte[] { Pins };
                 default:
@@ -235,7 +230,7 @@ namespace StandIn
                 case 0x0B:
                     break;
                 case 0x09:
-                    LatencyTimer = (byte)setup.Value;
+                    latencyTimer = (byte)setup.Value;
                     break;
                 case 0x91:
                     lock (Chip.Memory) Chip.Memory[setup.Index % Chip.Memory.Length] = (ushort)setup.Value;
@@ -286,7 +281,7 @@ namespace StandIn
                         return packet;
                     }
                 }
-                timedOut = !await arrived.WaitAsync(Math.Max(1, (int)LatencyTimer), token);
+                timedOut = !await arrived.WaitAsync(Math.Max(1, (int)latencyTimer), token);
             }
         }
 
