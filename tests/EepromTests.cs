@@ -38,7 +38,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
                 case 0x0700:
                     ee = new Ft2232HEepromData
                     {
-                        A_DeviceInterface = Device.EEPROM.FT2232H.ChannelMode.FIFO, A_LoadVCP = true, B_DeviceInterface = Device.EEPROM.FT2232H.ChannelMode.FIFO_CPU_Target,
+                        A_DeviceInterface = Device.EEPROM.FT2232H.ChannelMode.FIFO, A_LoadVCP = true, B_DeviceInterface = Device.EEPROM.FT2232H.ChannelMode.FIFO_OPTO_ISOLATE,
                         SuspendDBus7 = true, AC_DriveCurrent = Device.EEPROM.FT2232H.InternalDriveCurrent.DRIVE_8mA, AD_SlowSlew = true,
                         BC_DriveCurrent = Device.EEPROM.FT2232H.InternalDriveCurrent.DRIVE_16mA, BD_SchmittInput = true
                     };
@@ -53,7 +53,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
                 case 0x0900:
                     ee = new Ft232hEepromData
                     {
-                        UsbVersion = UsbVersion.USB_20, DeviceInterface = Device.EEPROM.FT232H.ChannelMode.FIFO, FT1248_LSB = true, Suspend_BCBus7 = true,
+                        UsbVersion = UsbVersion.USB_20, DeviceInterface = Device.EEPROM.FT232H.ChannelMode.FIFO, LoadVCP = true, FT1248_LSB = true, Suspend_BCBus7 = true,
                         AC_DriveCurrent = Device.EEPROM.FT232H.PinDriveCurrent.DRIVE_8mA, AD_SchmittInput = true,
                         CBus0 = Device.EEPROM.FT232H.CbusMode.TXLED, CBus9 = Device.EEPROM.FT232H.CbusMode.CLK15MHZ
                     };
@@ -159,6 +159,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         }
 
         [Theory]
+        [InlineData(0x0200, 38)]   // strings in words 10 to 24, back to back, checksum in 63
         [InlineData(0x0600, 35)]   // strings in words 12 to 26, one word apart, checksum in 63
         [InlineData(0x0700, 34)]   // strings in words 77 to 91, one word apart, checksum in 127
         public void UserAreaFollowsTheStrings(int chipType, int size)

@@ -58,8 +58,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232H
         {
             Ft2232HEepromData e = new Ft2232HEepromData();
 
-            // Bits 0-2 hold channel A's interface type. Codes 4-7 have no case and fall back to
-            // UART.
+            // Bits 0-2 hold channel A's interface type. Codes 3 and 5-7 have no case and fall back
+            // to UART.
             switch(data[0] & Constants.A_DEVICE_INTERFACE)
             {
                 case 0x00:
@@ -72,7 +72,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232H
                 case 0x02:
                     e.A_DeviceInterface = EEPROM.FT2232H.ChannelMode.FIFO_CPU_Target;
                     break;
-                case 0x03:
+                case 0x04:
                     e.A_DeviceInterface = EEPROM.FT2232H.ChannelMode.FIFO_OPTO_ISOLATE;
                     break;
             }
@@ -86,8 +86,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232H
                 e.A_LoadVCP = false;
             }
 
-            // The B-channel field is compared unshifted, so the cases are 0x000 to 0x300 rather
-            // than 0 to 3. Values outside the mask fall to UART through the default.
+            // The B-channel field is compared unshifted, so the cases are 0x000 to 0x400 rather
+            // than 0 to 4. Values outside the mask fall to UART through the default.
             switch(data[0] & Constants.B_DEVICE_INTERFACE)
             {
                 case 0x000:
@@ -100,7 +100,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232H
                 case 0x200:
                     e.B_DeviceInterface = EEPROM.FT2232H.ChannelMode.FIFO_CPU_Target;
                     break;
-                case 0x300:
+                case 0x400:
                     e.B_DeviceInterface = EEPROM.FT2232H.ChannelMode.FIFO_OPTO_ISOLATE;
                     break;
             }

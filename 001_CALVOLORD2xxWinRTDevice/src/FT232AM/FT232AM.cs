@@ -102,7 +102,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
             wValue = divisor;
             // Bits 0-13 of wValue carry the integer divisor and bits 14-15 carry the low two bits
             // of the sub-integer code; wIndex is left at zero. For 9600 baud, 3000000 / 9600 gives
-            // divisor 312 with code 0, so wValue is 312 (0x0138).
+            // divisor 312 with the half step, code 1, so wValue is 0x4138.
             wValue |= (subIntDivisor & 0x03) << 14;
             return true;
         }
@@ -133,7 +133,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
                 return true;
             }
             //calculate divisor
-            double tmp = (baseClock / baudRate);
+            double tmp = ((double)baseClock / baudRate);
             double remainder = Convert.ToDouble(tmp) - (UInt32)tmp;
 
             // The fraction is rounded to the nearest step of 0, 1/8, 1/4 or 1/2. At 0.75 and above
@@ -172,9 +172,6 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
 
             //Assign value to argument variables
             divisor = (UInt32)tmp;
-            // The sub-integer code chosen above is replaced here by the one GetSubIntDivisor
-            // derives from the divisor.
-            subIntDivisor = GetSubIntDivisor(divisor);
             return true;
         }
 
@@ -338,23 +335,15 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
         /// <returns></returns>
         protected override async Task<ushort> FindUserAreaStart()
         {
-            UInt16 size =  await EepromReadWordAsync(0x09);
-            if (size == 0x00)
-            {
-                UInt16 value = await EepromReadWordAsync(0x08);
-                // The 64-word memory subtracts 0x80 from the low byte before halving it.
-                if (eeprom.EepromSize == 64)
-                {
-                    size = (UInt16)((((value & 0xff) - 0x80)/2));
-                }
-                else
-                {
-                    size = (UInt16)(((value & 0xff)/2));
-                }
-                size++;
-            }
+            // No pointer words are written on this chip: the user area starts after the three
+            // descriptors that sit back to back from word 10, found as ParseEepromData finds them.
+            var data = new UInt16[eeprom.EepromSize];
+            await eeprom.Read(data);
+            int endAddr = 10;
+            for (int i = 0; i < 3; i++)
+                GetStringDescriptor(endAddr, data, ref endAddr);
 
-            return 0;
+            return (ushort)endAddr;
         }
 
         /// <summary>

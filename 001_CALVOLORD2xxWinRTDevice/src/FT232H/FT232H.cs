@@ -670,15 +670,14 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232H
         private static class Constants
         {
             /// <summary>
-            /// This mask covers the low nibble, which overlaps VCP (0x0008). A stored value of 8 is
-            /// therefore read as FT1248, and setting LoadVCP adds 8 to the interface code.
+            /// This mask covers the low nibble, where FT1248 is 8.
             /// </summary>
             public const ushort DEVICE_INTERFACE = 0x000F;
 
             //
             // VCP - Load Virtual COM Preferred (default)
             //
-            public const ushort VCP = 0x0008;
+            public const ushort VCP = 0x0010;
             //
             // CONFIGURATION
             //
