@@ -16,7 +16,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
     public class UsbBusCollection { }
 
     /// <summary>
-    /// A simulated chip of vendor 0x0403 with a blank 128-word memory, plugged until disposed.
+    /// A simulated chip of vendor 0x0403 with a blank memory of 128 words unless given, plugged until disposed.
     /// The constructor waits until each channel is listed with its strings.
     /// </summary>
     internal sealed class Plugged : IDisposable
@@ -24,10 +24,10 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         internal static readonly FTManager Manager = new FTManager();
 
         internal Plugged(ushort bcdDevice, string serialNumber, int channels = 1, ushort productId = 0x6001,
-            bool listed = true, Action<SimulatedChip> prepare = null)
+            bool listed = true, Action<SimulatedChip> prepare = null, int words = 128)
         {
             SerialNumber = serialNumber;
-            Chip = new SimulatedChip(0x0403, productId, bcdDevice, "USB\\" + serialNumber, "Maker", "Prod " + serialNumber, serialNumber, channels, 128);
+            Chip = new SimulatedChip(0x0403, productId, bcdDevice, "USB\\" + serialNumber, "Maker", "Prod " + serialNumber, serialNumber, channels, words);
             // Bit 0 of word 0 clear lists bcdDevice 0x0600 as an FT232R.
             Chip.Memory[0] = 0;
             prepare?.Invoke(Chip);

@@ -36,9 +36,9 @@ namespace CALVOLOR.D2xx.WinRT.Tests
 
         [Theory]
         [InlineData(0x0600, 1, 115200u, true, 26u, 0u)]            // FT232R: 3 MHz / 26
-        [InlineData(0x0700, 2, 115200u, true, 0xC068u, 0x2C1u)]    // FT2232H: 12 MHz / 104.125, channel A
-        [InlineData(0x1000, 1, 921600u, true, 0x8003u, 0x80u)]     // X series: 3 MHz / 3.25
-        [InlineData(0x0500, 2, 921600u, true, 0x8003u, 0x81u)]     // FT2232D: 3 MHz / 3.25, channel A
+        [InlineData(0x0700, 2, 115200u, true, 0xC068u, 0x201u)]    // FT2232H: 12 MHz / 104.125, channel A
+        [InlineData(0x1000, 1, 921600u, true, 0x8003u, 0u)]        // X series: 3 MHz / 3.25
+        [InlineData(0x0500, 2, 921600u, true, 0x8003u, 0x01u)]     // FT2232D: 3 MHz / 3.25, channel A
         [InlineData(0x0200, 1, 921600u, true, 0x8003u, 0u)]        // FT232AM: 3 MHz / 3.25
         [InlineData(0x0600, 1, 100u, false, 0x4138u, 0u)]          // no divisor within 3%: 9600 stays
         public void BaudRateSendsTheChipsDivisor(int bcdDevice, int channels, uint baudRate, bool accepted, uint value, uint index)

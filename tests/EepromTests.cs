@@ -84,11 +84,11 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         /// <summary>
         /// Plugs the chip; 0x0601 stands for an FT245R, bcdDevice 0x0600 with bit 0 of word 0 set.
         /// </summary>
-        private static Plugged Plug(int chipType, string serialNumber)
+        private static Plugged Plug(int chipType, string serialNumber, int words = 128)
         {
             int channels = chipType == 0x0800 ? 4 : chipType == 0x0500 || chipType == 0x0700 ? 2 : 1;
             return new Plugged((ushort)(chipType & 0xFF00), serialNumber, channels, channels > 1 ? (ushort)0x6010 : (ushort)0x6001,
-                prepare: chip => chip.Memory[0] = (ushort)(chipType & 1));
+                prepare: chip => chip.Memory[0] = (ushort)(chipType & 1), words: words);
         }
 
         [Theory]
@@ -98,14 +98,16 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [InlineData(0x0600)]
         [InlineData(0x0601)]
         [InlineData(0x0700)]
+        [InlineData(0x0700, 64)]   // the blank memory's size is found by where a probe word wraps to
         [InlineData(0x0800)]
         [InlineData(0x0900)]
         [InlineData(0x1000)]
-        public void ProgramThenReadBackEveryStoredField(int chipType)
+        public void ProgramThenReadBackEveryStoredField(int chipType, int words = 128)
         {
-            using (var plugged = Plug(chipType, "E2-" + chipType))
+            using (var plugged = Plug(chipType, "E2-" + chipType, words))
             {
                 var device = plugged.Open();
+                plugged.Chip.Memory[79 % words] = 0x79;
                 var written = Data(chipType);
                 Assert.True(Run(device.EepromProgramAsync(written)));
                 var read = Run(device.EepromReadAsync());
@@ -114,6 +116,9 @@ namespace CALVOLOR.D2xx.WinRT.Tests
                 {
                     Assert.Equal((property.Name, property.GetValue(written)), (property.Name, property.GetValue(read)));
                 }
+                // The FT232H and X series keep words 64 to 79 as the chip holds them.
+                if (chipType >= 0x0900)
+                    Assert.Equal(0x79, plugged.Chip.Memory[79]);
             }
         }
 

@@ -68,6 +68,25 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         }
 
         [Fact]
+        public void OpenPassesOverADeviceWhoseStringsAreNotReadYet()
+        {
+            // Holding the memory keeps the FT232BM's configuration read, and so its strings, waiting.
+            using (var plugged = new Plugged(0x0400, "M3W", listed: false, prepare: chip => Monitor.Enter(chip.Memory)))
+            {
+                try
+                {
+                    Plugged.WaitFor(() => plugged.Node(plugged.Chip.Channels[0]) != null);
+                    Assert.Null(Plugged.Manager.OpenBySerialNumber("M3W"));
+                    Assert.Null(Plugged.Manager.OpenByDescription("Prod M3W"));
+                }
+                finally
+                {
+                    Monitor.Exit(plugged.Chip.Memory);
+                }
+            }
+        }
+
+        [Fact]
         public void UnplugClosesAnOpenDeviceAndDropsIt()
         {
             var plugged = new Plugged(0x0600, "M4");

@@ -248,6 +248,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
 
             if (!bulkRequest.StartInTask())
             {
+                Close();
                 return null;
             }
 
@@ -1065,19 +1066,20 @@ namespace CALVOLOR.D2xx.WinRT.Device
             ushort checkSum = 0xAAAA;
             ushort word = 0;
             uint writeToCheckSum = (uint)(eeprom.EepromSize - 1);
+            bool written = true;
 
             //Generate checksum
             for (ushort addr = 0; addr < writeToCheckSum; addr++)
             {
 
-                await EepromWriteWordAsync(addr, data[addr]);
+                written &= await EepromWriteWordAsync(addr, data[addr]);
 
                 word = (ushort)(data[addr] ^ checkSum);
                 // Rotates the 16-bit word left by one; the high bit wraps into bit 0.
                 checkSum = (ushort)((word << 1) | (word >> 15));
             }
 
-            return await EepromWriteWordAsync((ushort)writeToCheckSum, checkSum);
+            return await EepromWriteWordAsync((ushort)writeToCheckSum, checkSum) && written;
         }
 
         /// <summary>

@@ -51,10 +51,10 @@ namespace CALVOLOR.D2xx.WinRT.Device {
 			}
 
 			// The fractional eighths are encoded separately. The integer part goes in wValue, and
-			// the code bits are split between wValue bits 14-15 and wIndex.
+			// the code bits are split between wValue bits 14-15 and wIndex bit 8.
 			var subDivisor = GetSubIntDivisor(divisor);
 
-			wIndex |= subDivisor << 6;
+			wIndex |= (subDivisor & 0x04) << 6;
 			wValue |= (uint)divisor;
 			wValue |= (subDivisor & 0x03) << 14;
 

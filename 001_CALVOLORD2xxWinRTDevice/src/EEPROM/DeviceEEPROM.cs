@@ -129,13 +129,13 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
             ushort read00 = await ReadWord((0x0000));
 
             // The probe word 0x00c0 was written to offset 0x00c0; on a 64-word part that address
-            // wraps to 0x40, on a 128-word part with a smaller address range it wraps to 0x00.
-            // Checking offset 0 first, then 0x40, then 0xc0 picks the chip whose wrap-around
-            // matched.
+            // wraps to 0x00, on a 128-word part it wraps to 0x40, and a 256-word part keeps it
+            // at 0xc0. Checking offset 0 first, then 0x40, then 0xc0 picks the chip whose
+            // wrap-around matched; a type 66 part is used as 128 words, as when its code is read.
             if (read00 == 0x00c0)
             {
-                EepromType = EEPROM_TYPE.TYPE_66;
-                size = 128;
+                EepromType = EEPROM_TYPE.TYPE_46;
+                size = 64;
             }
             else if (deviceConfigDesc == 0x00c0)
             {
@@ -144,8 +144,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
             }
             else if (deviceConfigDesc2 == 0x00c0)
             {
-                EepromType = EEPROM_TYPE.TYPE_46;
-                size = 64;
+                EepromType = EEPROM_TYPE.TYPE_66;
+                size = 128;
             }
         
             else
@@ -190,11 +190,12 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
         /// <returns>True is writen</returns>
         public async Task<bool> WriteEeprom(ushort[] rawData, ushort startAddress, ushort endAddress)
         {
-            // As in Read, the array is indexed from 0. Write results are ignored and the method
-            // always returns true.
+            // As in Read, the array is indexed from 0. The method returns false if any write
+            // failed.
+            bool written = true;
             for (ushort i = startAddress; i < endAddress; i++)
-                await WriteWord(i, rawData[i - startAddress]);
-            return true;
+                written &= await WriteWord(i, rawData[i - startAddress]);
+            return written;
         }
         
     }

@@ -47,9 +47,9 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232D {
                 return false;
             }
 
-            // The low two sub-divisor bits go into wValue bits 14-15. The whole sub-divisor also
-            // goes into wIndex starting at bit 6.
-            wIndex = wIndex | (subdivisor << 6);
+            // The low two sub-divisor bits go into wValue bits 14-15 and its bit 2 into wIndex bit
+            // 8, above the channel number.
+            wIndex = wIndex | ((subdivisor & 0x04) << 6);
             wValue = divisor;
             wValue = wValue | ((subdivisor & 0x03) << 14);
 

@@ -359,7 +359,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232H
                     ushort[] ee_Data = new ushort[16];
                     // Words 64 to 79 are never built from the IFT_EEPROM object, so they are read
                     // back from the chip before the whole image is programmed.
-                    await eeprom.Read(ee_Data, 64, 79);
+                    await eeprom.Read(ee_Data, 64, 80);
 
                     // BlockCopy counts bytes, not words: 32 bytes are the 16 words just read, and
                     // byte offset 128 is word 64, so words 64 to 79 of the new image keep the

@@ -165,7 +165,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
             // checksum. A data array shorter than size words throws IndexOutOfRangeException.
             uint size = (uint)(eeprom.EepromSize-1);
             byte latencyTime = await GetLatencyTimerAsync();
-            bool status;
+            bool status = true;
 
             // The latency timer is read first and set to 0x77 for the writes. It is restored
             // afterwards, so a write that throws leaves the timer at 0x77.
@@ -173,9 +173,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
 
             for (offset = 0; offset < size; offset++)
             {   
-                // The result of each data write is ignored. Only the status of the final checksum
-                // write is returned.
-                await EepromWriteWordAsync(offset, data[offset]);
+                // A failed data write makes the method return false, as a failed checksum write does.
+                status &= await EepromWriteWordAsync(offset, data[offset]);
                 eeVal = (ushort)(data[offset] ^ checksum);
                 // XOR the word into the running value, then rotate the 16 bits left by one. For
                 // example, with data[0] = 0x4000 the start value 0xAAAA becomes 0xEAAA after the
@@ -183,7 +182,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
                 checksum = (ushort)((eeVal << 1) | (eeVal >> 15));
             }
 
-            status = await EepromWriteWordAsync(offset, checksum);
+            status &= await EepromWriteWordAsync(offset, checksum);
 
             // This result is overwritten and never checked, so a failed restore does not change
             // the return value.

@@ -103,7 +103,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 return result;
             }
 
-            wIndex |= ((uint)bestDivisor << 6);
+            wIndex |= ((uint)(bestDivisor & 0x04) << 6);
             wValue = baseDivisor;
             wValue |= (bestDivisor & 0x03) << 14;
 
@@ -462,7 +462,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                    
                     // This read must finish before the copy below, or the copy would put a zeroed
                     // block over words 64 to 79.
-                    await eeprom.Read(tempData, 64, 79);
+                    await eeprom.Read(tempData, 64, 80);
 
                 
                     // The block read back from words 64 to 79 is copied into the new image at byte
@@ -488,13 +488,14 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
             ushort scramble = 0;
 
             uint lastAddress = (uint)(eeprom.EepromSize - 1);
+            bool written = true;
 
             // Only words 0 to 17 and 64 to 126 are written and folded into the key. Words 18 to 63
             // belong to the user area and are never touched here. The last word, 127 for a
             // 128-word memory, is kept for the checksum.
             while (address < lastAddress)
             {
-                await EepromWriteWordAsync(address, data[address]);
+                written &= await EepromWriteWordAsync(address, data[address]);
 
                 // The checksum is a rolling key. Each word is XORed into it and the result is
                 // rotated left by one bit. Example: key 0xAAAA with word 0x0000 gives 0xAAAA,
@@ -513,7 +514,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
 
             // After the loop, address equals lastAddress, so the finished key goes into the final
             // word.
-            return await EepromWriteWordAsync(address, key);
+            return await EepromWriteWordAsync(address, key) && written;
         }
 
         /// <summary>

@@ -221,11 +221,12 @@ namespace CALVOLOR.D2xx.WinRT
 
                 // Blocks this worker thread for up to 10000 ms; on timeout the device is dropped
                 // and the method returns false, so a slow open makes the device never appear in
-                // the list.
+                // the list, and the UsbDevice it gives later is disposed.
                 bool result = t.Wait((int)10000);
 
                 if(!result)
                 {
+                    t.ContinueWith(late => late.Result?.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
                     return false;
                 }
 
@@ -314,9 +315,10 @@ namespace CALVOLOR.D2xx.WinRT
                         device = new CALVOLOR.D2xx.WinRT.Device.FTXSeries.FTXSeries(node, dev, control);
                         AddDeviceToList(device);
                         break;
-                    // An unknown bcdDevice revision is not listed and the opened UsbDevice is not
-                    // kept.
+                    // An unknown bcdDevice revision is not listed and the opened UsbDevice is
+                    // disposed.
                     default:
+                        dev.Dispose();
                         return false;
                 }
 
@@ -554,7 +556,7 @@ namespace CALVOLOR.D2xx.WinRT
                     var node = i.DeviceInfoNode;
                     // The match is exact and case-sensitive, and includes any channel suffix such
                     // as " A".
-                    if (node.Description.Equals(description))
+                    if (string.Equals(node.Description, description))
                     {
                         // Entries that are not FTDevice are skipped and the search goes on; the
                         // first matching FTDevice is opened and returned.
@@ -579,7 +581,7 @@ namespace CALVOLOR.D2xx.WinRT
                 {
                     var node = i.DeviceInfoNode;
                     // Exact, case-sensitive match, including any channel suffix.
-                    if (node.SerialNumber.Equals(serialNumber))
+                    if (string.Equals(node.SerialNumber, serialNumber))
                     {
                         if (!(i is FTDevice)) continue;
                         return ((FTDevice)i).Open();
