@@ -191,6 +191,7 @@ namespace StandIn
         internal byte[] ControlIn(UsbSetupPacket setup)
         {
             CheckPlugged();
+            CheckDirection(setup, UsbTransferDirection.In);
             if (setup.RequestType.ControlTransferType == UsbControlTransferType.Standard && setup.Request == 6)
             {
                 return Chip.Descriptor(setup.Value);
@@ -214,6 +215,7 @@ namespace StandIn
         internal void ControlOut(UsbSetupPacket setup)
         {
             CheckPlugged();
+            CheckDirection(setup, UsbTransferDirection.Out);
             Keep(setup);
             switch (setup.Request)
             {
@@ -298,6 +300,11 @@ namespace StandIn
         private void CheckPlugged()
         {
             if (Chip.Removed) throw new IOException("The device was unplugged.");
+        }
+
+        private static void CheckDirection(UsbSetupPacket setup, UsbTransferDirection direction)
+        {
+            if (setup.RequestType.Direction != direction) throw new IOException("Request stalled: wrong direction.");
         }
     }
 

@@ -36,9 +36,11 @@ namespace Windows.Storage.Streams
 
     public interface IOutputStream { }
 
+    public enum InputStreamOptions { None, Partial }
+
     /// <summary>
-    /// Loads one packet of the pipe at a time; a load cancelled before its packet comes takes
-    /// nothing from the pipe.
+    /// Loads packets of the pipe until count bytes are loaded, or only the next one with Partial;
+    /// a load cancelled before its packet comes takes nothing from the pipe.
     /// </summary>
     public sealed class DataReader
     {
@@ -50,11 +52,14 @@ namespace Windows.Storage.Streams
             channel = ((StandIn.PipeStream)inputStream).Channel;
         }
 
+        public InputStreamOptions InputStreamOptions { get; set; }
+
         public IAsyncOperation<uint> LoadAsync(uint count)
         {
             return new AsyncInfo<uint>(async token =>
             {
-                loaded = await channel.ReadPacketAsync(count, token);
+                do loaded = [.. loaded, .. await channel.ReadPacketAsync(count, token)];
+                while (InputStreamOptions != InputStreamOptions.Partial && loaded.Length < count);
                 return (uint)loaded.Length;
             });
         }

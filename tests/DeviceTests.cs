@@ -191,6 +191,25 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         }
 
         [Fact]
+        public void RxPurgeOfAFullQueueDropsTheWaitingPackets()
+        {
+            using (var plugged = new Plugged(0x0700, "D8F", 2, 0x6010))
+            {
+                var device = plugged.Open();
+                // 72 packets of 510 bytes: 64 fill the queue, one waits for room, seven wait in their slots.
+                Assert.Equal(36720u, Run(device.WriteAsync(Enumerable.Repeat((byte)1, 36720).ToArray(), 36720)));
+                WaitFor(() => device.GetQueueStatus() == 32640);
+                Thread.Sleep(300);
+                Assert.True(device.Purge(true, false));
+                Assert.Equal(0u, device.GetQueueStatus());
+                Run(device.WriteAsync(new byte[] { 2, 3 }, 2));
+                var received = new byte[2];
+                Assert.Equal(2u, Run(device.ReadAsync(received, 2)));
+                Assert.Equal(new byte[] { 2, 3 }, received);
+            }
+        }
+
+        [Fact]
         public void StoppedInTaskHoldsBytesUntilRestarted()
         {
             using (var plugged = new Plugged(0x0600, "D9"))

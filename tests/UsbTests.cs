@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
+using System.Threading.Tasks;
 using CALVOLOR.D2xx.WinRT.USB;
 using StandIn;
 using Windows.Devices.Usb;
@@ -69,6 +70,20 @@ namespace CALVOLOR.D2xx.WinRT.Tests
             Assert.True(bulk.Purge(true, true));
             Assert.Equal(0u, Run(bulk.Read(read, 1)));
             bulk.Close();
+        }
+
+        [Fact]
+        public void QueueKeepsUnreadBytesAndLetsOtherThreadsInAfterAFailure()
+        {
+            var queue = new BufferQueue(4);
+            queue.Append(new byte[] { 1, 2, 3 });
+            Assert.ThrowsAny<Exception>(() => queue.Append(new byte[] { 4, 5 }));
+            Assert.Equal(0u, queue.Read(new byte[1], 0, 2));
+            var read = new byte[3];
+            Assert.True(Task.Run(() => queue.Read(read, 0, 3)).Wait(2000));
+            Assert.Equal(new byte[] { 1, 2, 3 }, read);
+            Assert.True(Task.Run(() => queue.Append(new byte[] { 6, 7, 8, 9 })).Wait(2000));
+            Assert.Equal(4u, queue.Count);
         }
     }
 }

@@ -55,6 +55,13 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
          this.appendMutex.WaitOne();
 
+         // The check runs before any byte is copied, so unread data is never overwritten, and
+         // the mutex is let go before it throws.
+         if(length > this.FreeSpace) {
+            this.appendMutex.ReleaseMutex();
+            throw new Exception("Buffer overflow error.");
+         }
+
          // Bytes wrap past the end of the array. With size 8, tail 6 and length 4, they land at 6,
          // 7, 0 and 1, and tail becomes 2.
          for(int i = 0; i < length; ++i) {
@@ -64,13 +71,6 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
          this.countMutex.WaitOne();
          this.count += length;
-
-         // This check runs only after the bytes have been copied and count raised, so by the time
-         // it throws, unread data has already been overwritten.
-         if(this.count > this.size) {
-            throw new Exception("Buffer overflow error.");
-         }
-
          this.countMutex.ReleaseMutex();
 
          this.appendMutex.ReleaseMutex();
@@ -82,9 +82,10 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
       public uint Read(byte[] data, uint offset, uint length) {
 
+         bool locked = false;
          try {
             uint cnt = 0;
-            this.readMutex.WaitOne();
+            locked = this.readMutex.WaitOne();
 
             // Reads are all-or-nothing. Asking for more than is queued returns 0 and copies
             // nothing.
@@ -109,6 +110,8 @@ namespace CALVOLOR.D2xx.WinRT.USB {
             return cnt;
          }
          catch {
+            // A failed copy lets the mutex go, so later reads are not blocked.
+            if(locked) this.readMutex.ReleaseMutex();
             return 0;
          }
       }

@@ -37,6 +37,7 @@ namespace CALVOLOR.D2xx.WinRT.USB {
       public void Release() {
          this.inUseSem.Release();
          this.InUse = false;
+         this.RequiresPurge = false;
       }
 
       public bool InUse { get; set; }

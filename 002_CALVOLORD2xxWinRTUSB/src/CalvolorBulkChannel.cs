@@ -64,6 +64,9 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
          var inStream = usbBulkIn.InputStream;
          this.reader = new DataReader(inStream);
+         // Each load ends with the packet that arrived, so the status bytes of the next packet
+         // are not taken as data.
+         this.reader.InputStreamOptions = InputStreamOptions.Partial;
 
          this.ResetBulkInBuffers(usbBulkIn.EndpointDescriptor.MaxPacketSize);
 
@@ -119,9 +122,11 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
                   // StopInTask pauses the loop by holding BulkInLock; it is held around each
                   // fetch, never across an await. Dispose releases it once the tasks are cancelled.
+                  // A fetched packet counts as in use until it is processed, so an rx purge marks it.
                   bool fetched;
                   lock(this.BulkInLock) {
                      fetched = !this.cancellationTokenTasks.Token.IsCancellationRequested && IssueBulkIn(buf);
+                     buf.InUse = fetched;
                   }
 
                   if(fetched) {
@@ -215,21 +220,22 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
             lenInBuf -= STATUS_PCT_LEN;
             if(lenInBuf > 0) {
-               ExtractBulkInData(data, (uint)lenInBuf);
+               ExtractBulkInData(buf, data, (uint)lenInBuf);
             }
          }
          catch(Exception) {
          }
       }
 
-      private void ExtractBulkInData(byte[] data, uint count) {
+      private void ExtractBulkInData(BulkInBuffer buf, byte[] data, uint count) {
          try {
-            // When the queue has no room, this loop waits for a Read to free space and then tries
-            // again. Only the packet data is appended, starting at offset 2.
+            // When the queue has no room, this loop waits for a Read or an rx purge to free space
+            // and then tries again, unless the purge marked the packet. Only the packet data is
+            // appended, starting at offset 2.
             if(this.mainBuffer.FreeSpace < count) {
                this.BulkInFull = true;
                this.bulkInFullSem.WaitOne();
-               this.ExtractBulkInData(data, count);
+               if(!buf.RequiresPurge) this.ExtractBulkInData(buf, data, count);
             }
             else {
                this.mainBuffer.Append(data, STATUS_PCT_LEN, count);
@@ -247,9 +253,12 @@ namespace CALVOLOR.D2xx.WinRT.USB {
             var buffer = data.AsBuffer();
             writer.WriteBuffer(buffer, 0, count);
 
+            // Each write gets its own token source, so an earlier timeout or tx purge does not
+            // cancel it; Dispose still does.
+            this.cancellationTokenSourceBulkOut = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokenTasks.Token);
             Task<uint> lenOutBufTask = writer.StoreAsync().AsTask(this.cancellationTokenSourceBulkOut.Token);
-            // The write timeout only starts counting after the store has begun. The same token
-            // source is also cancelled by a tx purge.
+            // The write timeout only starts counting after the store has begun. A tx purge
+            // cancels the same token source.
             this.cancellationTokenSourceBulkOut.CancelAfter((int)this.WriteTimeout);
 
             return lenOutBufTask.Result;
@@ -281,9 +290,9 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
             try {
                Monitor.Enter(this.MainBufferLock, ref lockTaken);
-               // Clearing the flag releases the semaphore. If nothing is waiting and the semaphore
-               // is already at its maximum of one, Release throws.
-               if(!value) this.bulkInFullSem.Release();
+               // Clearing a set flag releases the semaphore once, so two Reads that both clear it
+               // do not release it twice.
+               if(!value && this.bulkInFullFlag) this.bulkInFullSem.Release();
                this.bulkInFullFlag = value;
             }
             finally {
@@ -389,8 +398,8 @@ namespace CALVOLOR.D2xx.WinRT.USB {
       }
 
       /// <summary>
-      /// An rx purge marks buffers that are still being processed, so their data is dropped, then
-      /// empties the main queue. A tx purge cancels a write that is in progress.
+      /// An rx purge marks buffers whose packets are fetched but not yet queued, so their data is
+      /// dropped, then empties the main queue. A tx purge cancels a write that is in progress.
       /// </summary>
       public bool Purge(bool rx, bool tx) {
 
@@ -404,6 +413,10 @@ namespace CALVOLOR.D2xx.WinRT.USB {
             }
 
             this.mainBuffer.Clear();
+            // A processing loop waiting for room is let go; it drops its marked packet.
+            if(this.BulkInFull) {
+               this.BulkInFull = false;
+            }
             this.RestartInTask();
          }
 

@@ -96,7 +96,7 @@ namespace CALVOLOR.D2xx.WinRT.USB
                     RequestType = new global::Windows.Devices.Usb.UsbControlRequestType
                     {
                         Recipient = global::Windows.Devices.Usb.UsbControlRecipient.Device,
-                        Direction = global::Windows.Devices.Usb.UsbTransferDirection.Out,
+                        Direction = global::Windows.Devices.Usb.UsbTransferDirection.In,
                         ControlTransferType = global::Windows.Devices.Usb.UsbControlTransferType.Standard
                     },
                     Request = 6,
