@@ -414,9 +414,7 @@ namespace CALVOLOR.D2xx.WinRT.USB {
 
             this.mainBuffer.Clear();
             // A processing loop waiting for room is let go; it drops its marked packet.
-            if(this.BulkInFull) {
-               this.BulkInFull = false;
-            }
+            this.BulkInFull = false;
             this.RestartInTask();
          }
 
