@@ -5,7 +5,7 @@ using Windows.Foundation;
 namespace CALVOLOR.D2xx.WinRT
 {
     /// <summary>
-    /// Instance members shared by FTManager and the FTManager2 it hands them to.
+    /// Instance members shared by FTManager and the FTManagerImpl it hands them to.
     /// </summary>
     internal interface IFTManagerClass
     {
@@ -16,20 +16,20 @@ namespace CALVOLOR.D2xx.WinRT
     }
 
     /// <summary>
-    /// Entry point for finding and opening devices; each call is handed to FTManager2.
+    /// Entry point for finding and opening devices; each call is handed to FTManagerImpl.
     /// </summary>
     public sealed class FTManager : IFTManagerClass
     {
-        private readonly FTManager2 manager = new FTManager2();
+        private readonly FTManagerImpl manager = new FTManagerImpl();
 
         public static bool AddVIDPID(uint vendorId, uint productId)
         {
-            return FTManager2.AddVIDPID(vendorId, productId);
+            return FTManagerImpl.AddVIDPID(vendorId, productId);
         }
 
         public static string GetLibraryVersion()
         {
-            return FTManager2.GetLibraryVersion();
+            return FTManagerImpl.GetLibraryVersion();
         }
 
         public IList<Device.IFTDeviceInfoNode> GetDeviceList()
@@ -66,7 +66,7 @@ namespace CALVOLOR.D2xx.WinRT
 
         public static bool RemoveVIDPID(uint vendorId, uint productId)
         {
-            return FTManager2.RemoveVIDPID(vendorId, productId);
+            return FTManagerImpl.RemoveVIDPID(vendorId, productId);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
                     };
                     break;
                 case 0x0800:
-                    ee = new EepromData2
+                    ee = new Ft4232HEepromData
                     {
                         UsbVersion = UsbVersion.USB_20, A_LoadVCP = true, C_LoadVCP = true, B_RI_RS485_TXDEN = true,
                         D_DriveCurrent = Device.EEPROM.FT4232H.PinDriveCurrent.DRIVE_12mA, A_SlowSlew = true, C_SchmittInput = true

@@ -93,7 +93,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT4232H
             // parse return null instead of a partly filled record.
             try
             {
-                var info = new EepromData2();
+                var info = new Ft4232HEepromData();
 
                 // A_VCP = 1 if VCPenabled for A format
                 info.A_LoadVCP = (((data[0] & Constants.A_VCP) == Constants.A_VCP) ? true : false);
@@ -285,9 +285,9 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT4232H
         {
             try
             {
-                // Only EepromData2 is accepted; any other implementation of IFT_EEPROM yields null
+                // Only Ft4232HEepromData is accepted; any other implementation of IFT_EEPROM yields null
                 // without touching the device.
-                var data = eeData as EepromData2;
+                var data = eeData as Ft4232HEepromData;
 
                 if (data == null)
                 {

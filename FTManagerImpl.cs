@@ -25,7 +25,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace CALVOLOR.D2xx.WinRT
 {
-    internal sealed class FTManager2 : IFTManagerClass
+    internal sealed class FTManagerImpl : IFTManagerClass
     {
         private enum CALVOLOR_DEVICE_PIDS : uint
         {
@@ -131,7 +131,7 @@ namespace CALVOLOR.D2xx.WinRT
         /// second watcher for the same VID/PID pair; each existing instance's handlers stay
         /// attached to the watchers it created.
         /// </summary>
-        public FTManager2()
+        public FTManagerImpl()
         {
             foreach(var i in listDeviceWatchers.Where(i => i.FtWatcher == null))
             {
@@ -623,7 +623,7 @@ namespace CALVOLOR.D2xx.WinRT
         {
             string versionString;
 
-            string fullName = typeof(FTManager2).GetTypeInfo().AssemblyQualifiedName;
+            string fullName = typeof(FTManagerImpl).GetTypeInfo().AssemblyQualifiedName;
 
             // Reads the version from the assembly-qualified name; an empty string comes back if no
             // Version part is found.

@@ -6,7 +6,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
     /// <summary>
     /// Holds FT4232H programming data / options.
     /// </summary>
-    internal sealed class EepromData2 : IFT_EEPROM
+    internal sealed class Ft4232HEepromData : IFT_EEPROM
     {
         /// <summary>
         /// Gets or sets flag to reports device serial number. True to Enable.
