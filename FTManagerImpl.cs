@@ -524,9 +524,9 @@ namespace CALVOLOR.D2xx.WinRT
         private async Task<bool> IsFT232R(ControlRequest control)
         {
             IBuffer buffer = new Windows.Storage.Streams.Buffer(2);
-            // Vendor request 0x90 with index 0 reads a 2-byte word; bit 0 of the low byte set is
+            // READ_EE with index 0 reads a 2-byte word; bit 0 of the low byte set is
             // taken to mean FT245R, clear means FT232R.
-            await control.FtVendorRequest(Windows.Devices.Usb.UsbTransferDirection.In, 0x90, 0x0000, 0x0000, 2, buffer);
+            await control.FtVendorRequest(Windows.Devices.Usb.UsbTransferDirection.In, (byte)FTDevice.VENDOR_REQUEST.READ_EE, 0x0000, 0x0000, 2, buffer);
             byte[] b = buffer.ToArray();
 
             if ((b[0] & 0x01) == 0x01)

@@ -462,11 +462,11 @@ namespace CALVOLOR.D2xx.WinRT.Device
         {
             CheckDeviceOpen();
 
-            // For flow mode 0x400 the value carries XOFF in the high byte and XON in the low byte;
+            // For XON_XOFF the value carries XOFF in the high byte and XON in the low byte;
             // other modes send 0.
             var value = (uint)0;
             var index = (uint)flowCtrl;
-            if (index == 0x400)
+            if (flowCtrl == FlowControl.XON_XOFF)
             {
                 value = (uint)(xOff << 8);
                 value |= (uint)xOn;

@@ -20,13 +20,13 @@ namespace CALVOLOR.D2xx.WinRT.Device {
 				if (CalculateDivisor(baudRate, ref wValue, ref wIndex)) {
 					BaudRate = baudRate;
 					wIndex |= (uint)InterfaceId;
-					return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 3, wValue, wIndex, 0, null);
+					return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex, 0, null);
 				}
 				return false;
 			}).AsAsyncOperation();
 		}
 
-		const uint calvolorBaseClock = 12000000;
+		const uint calvolorBaseClock = (uint)FT_CLOCK_RATE.HI_SPEED;
 		bool CalculateDivisor(uint baudRate, ref uint wValue, ref uint wIndex) {
 			// Bit 9 of wIndex is set for every rate, including the fixed-divisor cases below.
 			wIndex |= (0x2 << 8);

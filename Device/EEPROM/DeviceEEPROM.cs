@@ -42,7 +42,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
         public async Task<ushort> ReadWord(ushort offset)
         {
             IBuffer transferBuffer = new Windows.Storage.Streams.Buffer(2);
-            await controlRequest.FtVendorRequest(UsbTransferDirection.In, 0x90, 0x0000, offset, 2, transferBuffer);
+            await controlRequest.FtVendorRequest(UsbTransferDirection.In, (byte)FTDevice.VENDOR_REQUEST.READ_EE, 0x0000, offset, 2, transferBuffer);
             // The two returned bytes are decoded in the host's byte order.
             return BitConverter.ToUInt16(transferBuffer.ToArray(), 0);
         }
@@ -55,7 +55,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
         /// <param name="val">Data to write to selected EEproM offset.</param>
         public async Task<bool> WriteWord(ushort offset, ushort val)
         {
-            return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 0x91, val, offset, 0, null);
+            return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)FTDevice.VENDOR_REQUEST.WRITE_EE, val, offset, 0, null);
         }
 
 

@@ -33,7 +33,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT2232D {
                     // reaches this interface and not the other channel.
                     wIndex |= (uint)this.InterfaceId;
                     this.BaudRate = baudRate;
-                    return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 3, wValue, wIndex, 0, null);
+                    return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex, 0, null);
                 }
                 return false;
             }).AsAsyncOperation();

@@ -72,9 +72,9 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
                 
                 //If successfull set baud rate on the device
                 BaudRate = baudRate;
-                // Vendor request 3 carries the divisor in wValue and wIndex. It has no data stage.
+                // SET_BAUD_RATE carries the divisor in wValue and wIndex. It has no data stage.
                 bool ret = await controlRequest.FtVendorRequest(UsbTransferDirection.Out,
-                    3, wValue, wIndex, 0, null);
+                    (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex, 0, null);
                 return ret;
             } ).AsAsyncOperation<bool>();
         }
@@ -118,7 +118,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
         /// </returns>
         protected override bool CalculateBaudDivisor(UInt32 baudRate, ref UInt32 divisor, ref UInt32 subIntDivisor)
         {
-            UInt32 baseClock = 3000000;
+            UInt32 baseClock = (UInt32)FT_CLOCK_RATE.FULL_SPEED;
 
             /* Special cases for 2000000 and 3000000 */
             if ((baudRate >= 2910000) && (baudRate <= 3090000))

@@ -48,7 +48,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232BM
 				if (CalculateBaudRate(baudRate, ref wValue, ref wIndex))
 				{
 					BaudRate = baudRate;
-					return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, 3, wValue, wIndex, 0, null);
+					return await controlRequest.FtVendorRequest(UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex, 0, null);
 				}
 
 				return false;

@@ -88,7 +88,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
                 // when the control transfer fails.
                 BaudRate = baudRate;
                 bool result = await controlRequest.FtVendorRequest(
-                    UsbTransferDirection.Out, 3, wValue, wIndex);
+                    UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex);
                 return result;
             }
 

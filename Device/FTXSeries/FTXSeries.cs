@@ -86,7 +86,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                     // BaudRate is stored before the request is sent, so it keeps the new value
                     // even if the transfer then fails.
                     BaudRate = baudRate;
-                    return await controlRequest.FtVendorRequest(Windows.Devices.Usb.UsbTransferDirection.Out, 3, wValue, wIndex, 0);
+                    return await controlRequest.FtVendorRequest(Windows.Devices.Usb.UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex, 0);
                 }
                 return false;
             }).AsAsyncOperation();
