@@ -31,7 +31,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232H
         protected override async Task<uint> GetEepromSize()
         {
             // The size lookup is given the interface-field mask as its argument.
-            return await eeprom.GetEepromSize((ushort)Constants.DEVICE_INTERFACE);
+            return await eeprom.GetEepromSize(Constants.DEVICE_INTERFACE);
         }
 
         /// <summary>

@@ -69,8 +69,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
 
         protected override async Task<uint> GetEepromSize()
         {
-            uint result = await Task.Run(() => eeprom.EepromSize);
-            return result;
+            return await Task.Run(() => eeprom.EepromSize);
 
         }
 
@@ -95,17 +94,17 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
         private bool CalculateBaudRate(uint baudRate, ref uint wValue, ref uint wIndex)
         {
             uint baseDivisor = 0;
-            uint bestDivisor = 0;
-            bool result = CalculateBaudDivisor(baudRate, ref baseDivisor, ref bestDivisor);
+            uint subIntDivisor = 0;
+            bool result = CalculateBaudDivisor(baudRate, ref baseDivisor, ref subIntDivisor);
 
             if (!result)
             {
                 return result;
             }
 
-            wIndex |= ((uint)(bestDivisor & 0x04) << 6);
+            wIndex |= (subIntDivisor & 0x04) << 6;
             wValue = baseDivisor;
-            wValue |= (bestDivisor & 0x03) << 14;
+            wValue |= (subIntDivisor & 0x03) << 14;
 
             return result;
         }
@@ -155,7 +154,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
             {
                 FtxEepromData retval = new FtxEepromData();
 
-                if ((data[0] & (int)Constants.BCD_ENABLE) == (int)Constants.BCD_ENABLE)
+                if ((data[0] & Constants.BCD_ENABLE) == Constants.BCD_ENABLE)
                 {
                     retval.BCD_Enable = true;
                 }
@@ -163,7 +162,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.BCD_Enable = false;
                 }
-                if ((data[0] & (int)Constants.BCD_PWR_EN) == (int)Constants.BCD_PWR_EN)
+                if ((data[0] & Constants.BCD_PWR_EN) == Constants.BCD_PWR_EN)
                 {
                     retval.BCD_ForceCBusPowerEnable = true;
                 }
@@ -171,7 +170,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.BCD_ForceCBusPowerEnable = false;
                 }
-                if ((data[0] & (int)Constants.BCD_SLEEP) == (int)Constants.BCD_SLEEP)
+                if ((data[0] & Constants.BCD_SLEEP) == Constants.BCD_SLEEP)
                 {
                     retval.BCD_DeactivateSleep = true;
                 }
@@ -179,7 +178,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.BCD_DeactivateSleep = false;
                 }
-                if ((data[0] & (int)Constants.RS485_ECHO) == (int)Constants.RS485_ECHO)
+                if ((data[0] & Constants.RS485_ECHO) == Constants.RS485_ECHO)
                 {
                     retval.RS485EchoSuppress = true;
                 }
@@ -187,7 +186,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.RS485EchoSuppress = false;
                 }
-                if ((data[0] & (int)Constants.VBUS) == (int)Constants.VBUS)
+                if ((data[0] & Constants.VBUS) == Constants.VBUS)
                 {
                     retval.VBusSuspend = true;
                 }
@@ -195,7 +194,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.VBusSuspend = false;
                 }
-                if ((data[0] & (int)Constants.VCP) == (int)Constants.VCP)
+                if ((data[0] & Constants.VCP) == Constants.VCP)
                 {
                     retval.LoadVCP = true;
                 }
@@ -209,7 +208,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 GetUSBConfig(retval, data[4]);
                 GetDeviceControl(retval, data[5]);
 
-                if ((data[5] & (ushort)Constants.FT1248_CPOL) == (ushort)Constants.FT1248_CPOL)
+                if ((data[5] & Constants.FT1248_CPOL) == Constants.FT1248_CPOL)
                 {
                     retval.FT1248_ClockPolarityEnable = true;
                 }
@@ -217,7 +216,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.FT1248_ClockPolarityEnable = false;
                 }
-                if ((data[5] & (ushort)Constants.FT1248_BORD) == (ushort)Constants.FT1248_BORD)
+                if ((data[5] & Constants.FT1248_BORD) == Constants.FT1248_BORD)
                 {
                     retval.FT1248_LSB = true;
                 }
@@ -225,7 +224,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.FT1248_LSB = false;
                 }
-                if ((data[5] & (ushort)Constants.FT1248_FLOW_CTRL) == (ushort)Constants.FT1248_FLOW_CTRL)
+                if ((data[5] & Constants.FT1248_FLOW_CTRL) == Constants.FT1248_FLOW_CTRL)
                 {
                     retval.FT1248_FlowControlEnable = true;
                 }
@@ -234,7 +233,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                     retval.FT1248_FlowControlEnable = false;
                 }
 
-                if ((data[5] & (ushort)Constants.I2C_DISABLE_SCHMITT) == (ushort)Constants.I2C_DISABLE_SCHMITT)
+                if ((data[5] & Constants.I2C_DISABLE_SCHMITT) == Constants.I2C_DISABLE_SCHMITT)
                 {
                     retval.I2C_DiableSchmitt = true;
                 }
@@ -242,7 +241,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.I2C_DiableSchmitt = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_TXD) == (ushort)Constants.INVERT_TXD)
+                if ((data[5] & Constants.INVERT_TXD) == Constants.INVERT_TXD)
                 {
                     retval.InvertTXD = true;
                 }
@@ -250,7 +249,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertTXD = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_RXD) == (ushort)Constants.INVERT_RXD)
+                if ((data[5] & Constants.INVERT_RXD) == Constants.INVERT_RXD)
                 {
                     retval.InvertRXD = true;
                 }
@@ -258,7 +257,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertRXD = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_RTS) == (ushort)Constants.INVERT_RTS)
+                if ((data[5] & Constants.INVERT_RTS) == Constants.INVERT_RTS)
                 {
                     retval.InvertRTS = true;
                 }
@@ -266,7 +265,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertRTS = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_CTS) == (ushort)Constants.INVERT_CTS)
+                if ((data[5] & Constants.INVERT_CTS) == Constants.INVERT_CTS)
                 {
                     retval.InvertCTS = true;
                 }
@@ -274,7 +273,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertCTS = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_DTR) == (ushort)Constants.INVERT_DTR)
+                if ((data[5] & Constants.INVERT_DTR) == Constants.INVERT_DTR)
                 {
                     retval.InvertDTR = true;
                 }
@@ -282,7 +281,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertDTR = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_DSR) == (ushort)Constants.INVERT_DSR)
+                if ((data[5] & Constants.INVERT_DSR) == Constants.INVERT_DSR)
                 {
                     retval.InvertDSR = true;
                 }
@@ -290,7 +289,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertDSR = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_DCD) == (ushort)Constants.INVERT_DCD)
+                if ((data[5] & Constants.INVERT_DCD) == Constants.INVERT_DCD)
                 {
                     retval.InvertDCD = true;
                 }
@@ -298,7 +297,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertDCD = false;
                 }
-                if ((data[5] & (ushort)Constants.INVERT_RI) == (ushort)Constants.INVERT_RI)
+                if ((data[5] & Constants.INVERT_RI) == Constants.INVERT_RI)
                 {
                     retval.InvertRI = true;
                 }
@@ -306,7 +305,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.InvertRI = false;
                 }
-                int tempCurrent = (data[6] & (ushort)Constants.D_DRIVE_CURRENT);
+                int tempCurrent = (data[6] & Constants.D_DRIVE_CURRENT);
                 switch (tempCurrent)
                 {
                     case (ushort)PinDriveCurrent.DRIVE_4mA:
@@ -337,7 +336,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                         break;
                 }
 
-                if ((data[6] & (ushort)Constants.D_SLEW_RATE) == (ushort)Constants.D_SLEW_RATE)
+                if ((data[6] & Constants.D_SLEW_RATE) == Constants.D_SLEW_RATE)
                 {
                     retval.AD_SlowSlew = true;
                 }
@@ -345,7 +344,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.AD_SlowSlew = false;
                 }
-                if ((data[6] & (ushort)Constants.D_SCHMITT) == (ushort)Constants.D_SCHMITT)
+                if ((data[6] & Constants.D_SCHMITT) == Constants.D_SCHMITT)
                 {
                     retval.AD_SchmittInput = true;
                 }
@@ -355,7 +354,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 }
                 // The C-pin drive current sits in bits 4 to 5, so it is shifted down before it is
                 // matched against the same enum values as the D pins.
-                tempCurrent = (data[6] & (ushort)Constants.C_DRIVE_CURRENT) >> 4;
+                tempCurrent = (data[6] & Constants.C_DRIVE_CURRENT) >> 4;
                 switch (tempCurrent)
                 {
                     case (ushort)PinDriveCurrent.DRIVE_4mA:
@@ -385,7 +384,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                         break;
                 }
 
-                if ((data[6] & (ushort)Constants.C_SLEW_RATE) == (ushort)Constants.C_SLEW_RATE)
+                if ((data[6] & Constants.C_SLEW_RATE) == Constants.C_SLEW_RATE)
                 {
                     retval.AC_SlowSlew = true;
                 }
@@ -393,7 +392,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 {
                     retval.AC_SlowSlew = false;
                 }
-                if ((data[6] & (ushort)Constants.C_SCHMITT) == (ushort)Constants.C_SCHMITT)
+                if ((data[6] & Constants.C_SCHMITT) == Constants.C_SCHMITT)
                 {
                     retval.AC_SchmittInput = true;
                 }
@@ -403,19 +402,19 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 }
 
                 retval.I2C_SlaveAddress = data[10];
-                retval.I2C_DeviceID = (uint)data[11];
+                retval.I2C_DeviceID = data[11];
                 // Only the low byte of word 12 is used as bits 16 to 23 of the device ID.
                 retval.I2C_DeviceID |= ((uint)(data[12] & 0xff)) << 16;
 
                 // Each word holds two CBUS modes: the even pin in the low byte and the odd pin in
                 // the high byte. CBUS6 takes the low byte of word 16 on its own.
-                retval.CBus0 = (CbusMode)(data[13] & (ushort)Constants.CBUS_0);
-                retval.CBus1 = (CbusMode)((data[13] & (ushort)Constants.CBUS_1) >> 8);
-                retval.CBus2 = (CbusMode)(data[14] & (ushort)Constants.CBUS_2);
-                retval.CBus3 = (CbusMode)((data[14] & (ushort)Constants.CBUS_3) >> 8);
-                retval.CBus4 = (CbusMode)(data[15] & (ushort)Constants.CBUS_4);
-                retval.CBus5 = (CbusMode)((data[15] & (ushort)Constants.CBUS_5) >> 8);
-                retval.CBus6 = (CbusMode)(data[16] & (ushort)Constants.CBUS_6);
+                retval.CBus0 = (CbusMode)(data[13] & Constants.CBUS_0);
+                retval.CBus1 = (CbusMode)((data[13] & Constants.CBUS_1) >> 8);
+                retval.CBus2 = (CbusMode)(data[14] & Constants.CBUS_2);
+                retval.CBus3 = (CbusMode)((data[14] & Constants.CBUS_3) >> 8);
+                retval.CBus4 = (CbusMode)(data[15] & Constants.CBUS_4);
+                retval.CBus5 = (CbusMode)((data[15] & Constants.CBUS_5) >> 8);
+                retval.CBus6 = (CbusMode)(data[16] & Constants.CBUS_6);
 
                 int manufacturerOffset = 0;
                 int productOffset = 0;
@@ -434,7 +433,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 retval.UsbVersion = UsbVersion.USB_20;
                 // Any exception, for instance from an array that is too short, makes the parse
                 // return null instead of throwing.
-                return (IFT_EEPROM)retval;
+                return retval;
             }
             catch { return null; }
         }
@@ -535,23 +534,23 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 xseriesData[0] = 0;
                 if (xseriesEeprom.BCD_Enable)
                 {
-                    xseriesData[0] = (ushort)((int)xseriesData[0] | (int)Constants.BCD_ENABLE);
+                    xseriesData[0] |= Constants.BCD_ENABLE;
                 }
                 if (xseriesEeprom.BCD_ForceCBusPowerEnable)
                 {
-                    xseriesData[0] = (ushort)((int)xseriesData[0] | (int)Constants.BCD_PWR_EN);
+                    xseriesData[0] |= Constants.BCD_PWR_EN;
                 }
                 if (xseriesEeprom.BCD_DeactivateSleep)
                 {
-                    xseriesData[0] = (ushort)((int)xseriesData[0] | (int)Constants.BCD_SLEEP);
+                    xseriesData[0] |= Constants.BCD_SLEEP;
                 }
                 if (xseriesEeprom.RS485EchoSuppress)
                 {
-                    xseriesData[0] = (ushort)((int)xseriesData[0] | (int)Constants.RS485_ECHO);
+                    xseriesData[0] |= Constants.RS485_ECHO;
                 }
                 if (xseriesEeprom.LoadVCP)
                 {
-                    xseriesData[0] = (ushort)((int)xseriesData[0] | ((int)Constants.VCP));
+                    xseriesData[0] |= Constants.VCP;
                 }
                 if (xseriesEeprom.VBusSuspend)
                 {
@@ -589,63 +588,63 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                     // the device is self powered. Otherwise VBusSuspend is ignored on write.
                     if ((found) && (xseriesEeprom.SelfPowered))
                     {
-                        xseriesData[0] = (ushort)((int)xseriesData[0] | ((int)Constants.VBUS));
+                        xseriesData[0] |= Constants.VBUS;
                     }
                 }
-                xseriesData[1] = (ushort)xseriesEeprom.VendorID;
-                xseriesData[2] = (ushort)xseriesEeprom.ProductID;
+                xseriesData[1] = xseriesEeprom.VendorID;
+                xseriesData[2] = xseriesEeprom.ProductID;
                 // Fixed value written on every program run, regardless of the input configuration.
-                xseriesData[3] = (ushort)0x1000; //This is the default FT_DEVICE_X_SERIES
+                xseriesData[3] = 0x1000; //This is the default FT_DEVICE_X_SERIES
                 SetUSBConfig(xseriesEeprom, ref xseriesData[4]);
-                xseriesData[5] = (ushort)0;
+                xseriesData[5] = 0;
                 SetDeviceControl(xseriesEeprom, ref xseriesData[5]);
                 if (xseriesEeprom.FT1248_ClockPolarityEnable)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.FT1248_CPOL);
+                    xseriesData[5] |= Constants.FT1248_CPOL;
                 }
                 if (xseriesEeprom.FT1248_LSB)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.FT1248_BORD);
+                    xseriesData[5] |= Constants.FT1248_BORD;
                 }
                 if (xseriesEeprom.FT1248_FlowControlEnable)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.FT1248_FLOW_CTRL);
+                    xseriesData[5] |= Constants.FT1248_FLOW_CTRL;
                 }
                 if (xseriesEeprom.I2C_DiableSchmitt)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.I2C_DISABLE_SCHMITT);
+                    xseriesData[5] |= Constants.I2C_DISABLE_SCHMITT;
                 }
                 if (xseriesEeprom.InvertTXD)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_TXD);
+                    xseriesData[5] |= Constants.INVERT_TXD;
                 }
                 if (xseriesEeprom.InvertRXD)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_RXD);
+                    xseriesData[5] |= Constants.INVERT_RXD;
                 }
                 if (xseriesEeprom.InvertRTS)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_RTS);
+                    xseriesData[5] |= Constants.INVERT_RTS;
                 }
                 if (xseriesEeprom.InvertCTS)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_CTS);
+                    xseriesData[5] |= Constants.INVERT_CTS;
                 }
                 if (xseriesEeprom.InvertDTR)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_DTR);
+                    xseriesData[5] |= Constants.INVERT_DTR;
                 }
                 if (xseriesEeprom.InvertDSR)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_DSR);
+                    xseriesData[5] |= Constants.INVERT_DSR;
                 }
                 if (xseriesEeprom.InvertDCD)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_DCD);
+                    xseriesData[5] |= Constants.INVERT_DCD;
                 }
                 if (xseriesEeprom.InvertRI)
                 {
-                    xseriesData[5] = (ushort)((int)xseriesData[5] | (int)Constants.INVERT_RI);
+                    xseriesData[5] |= Constants.INVERT_RI;
                 }
                 // The D drive-current enum value is written straight into the low bits of word 6.
                 // Its value has to fit inside D_DRIVE_CURRENT, or it would spill into the slew and
@@ -653,22 +652,22 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
                 xseriesData[6] = (ushort)xseriesEeprom.AD_DriveCurrent;
                 if (xseriesEeprom.AD_SlowSlew)
                 {
-                    xseriesData[6] = (ushort)((int)xseriesData[6] | (int)Constants.D_SLEW_RATE);
+                    xseriesData[6] |= Constants.D_SLEW_RATE;
                 }
                 if (xseriesEeprom.AD_SchmittInput)
                 {
-                    xseriesData[6] = (ushort)((int)xseriesData[6] | (int)Constants.D_SCHMITT);
+                    xseriesData[6] |= Constants.D_SCHMITT;
                 }
                 // The C drive-current value is shifted into bits 4 to 5, matching the parser's
                 // shift by 4.
-                xseriesData[6] = (ushort)((int)xseriesData[6] | ((int)xseriesEeprom.AC_DriveCurrent << 4));
+                xseriesData[6] |= (ushort)((int)xseriesEeprom.AC_DriveCurrent << 4);
                 if (xseriesEeprom.AC_SlowSlew)
                 {
-                    xseriesData[6] = (ushort)((int)xseriesData[6] | (int)Constants.C_SLEW_RATE);
+                    xseriesData[6] |= Constants.C_SLEW_RATE;
                 }
                 if (xseriesEeprom.AC_SchmittInput)
                 {
-                    xseriesData[6] = (ushort)((int)xseriesData[6] | (int)Constants.C_SCHMITT);
+                    xseriesData[6] |= Constants.C_SCHMITT;
                 }
                 // String data starts at word 80 (0x0A * 8), just after the preserved words 64 to
                 // 79, so descriptors never overlap that block. The offset moves forward with each
@@ -684,22 +683,15 @@ namespace CALVOLOR.D2xx.WinRT.Device.FTXSeries
 
                 // Packed the same way the parser unpacks it: the lower pin in the low byte and the
                 // next pin shifted into the high byte.
-                ushort value1 = (ushort)xseriesEeprom.CBus0;
-                ushort value2 = (ushort)xseriesEeprom.CBus1;
-                value2 = (ushort)(value2 << 8);
-                xseriesData[13] = (ushort)(value1 | value2);
+                xseriesData[13] = (ushort)xseriesEeprom.CBus0;
+                xseriesData[13] |= (ushort)((ushort)xseriesEeprom.CBus1 << 8);
 
-                ushort value3 = (ushort)xseriesEeprom.CBus2;
-                ushort value4 = (ushort)xseriesEeprom.CBus3;
-                value4 = (ushort)(value4 << 8);
-                xseriesData[14] = (ushort)(value3 | value4);
+                xseriesData[14] = (ushort)xseriesEeprom.CBus2;
+                xseriesData[14] |= (ushort)((ushort)xseriesEeprom.CBus3 << 8);
 
-                ushort value5 = (ushort)xseriesEeprom.CBus4;
-                ushort value6 = (ushort)xseriesEeprom.CBus5;
-                value6 = (ushort)(value6 << 8);
-                xseriesData[15] = (ushort)(value5 | value6);
-                ushort value7 = (ushort)xseriesEeprom.CBus6;
-                xseriesData[16] = value7;
+                xseriesData[15] = (ushort)xseriesEeprom.CBus4;
+                xseriesData[15] |= (ushort)((ushort)xseriesEeprom.CBus5 << 8);
+                xseriesData[16] = (ushort)xseriesEeprom.CBus6;
 
                 return xseriesData;
             }
