@@ -39,29 +39,17 @@ namespace CALVOLOR.D2xx.WinRT
 
         public Device.IFTDevice OpenBySerialNumber(String serialNumber)
         {
-            Device.IFTDevice _ftDevice;
-
-            _ftDevice = manager.OpenBySerialNumber(serialNumber);
-
-            return _ftDevice;
+            return manager.OpenBySerialNumber(serialNumber);
         }
 
         public Device.IFTDevice OpenByDescription(String description)
         {
-            Device.IFTDevice _ftDevice;
-
-            _ftDevice = manager.OpenByDescription(description);
-
-            return _ftDevice;
+            return manager.OpenByDescription(description);
         }
 
         public Device.IFTDevice OpenByDeviceID(String id)
         {
-            Device.IFTDevice _ftDevice;
-
-            _ftDevice = manager.OpenByDeviceID(id);
-
-            return _ftDevice;
+            return manager.OpenByDeviceID(id);
         }
 
         public static bool RemoveVIDPID(uint vendorId, uint productId)

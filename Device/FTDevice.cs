@@ -1124,7 +1124,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
         /// </summary>
         protected virtual async Task<ushort> FindUserAreaStart()
         {
-            ushort userAreaSize, manDescriptorLen, manStart;
+            ushort userAreaStart, manDescriptorLen, manStart;
 
             var tmp = await EepromReadWordAsync(0x9);
 
@@ -1139,15 +1139,15 @@ namespace CALVOLOR.D2xx.WinRT.Device
                 tmp -= 0x80;
             }
 
-            // Low byte holds a length in bytes and high byte a byte address; both are halved into
-            // words. Example: 0xA012 gives length 9 and start 80, so the user area starts at word
+            // Low byte holds a byte address and high byte a length in bytes; both are halved into
+            // words. Example: 0x12A0 gives start 80 and length 9, so the user area starts at word
             // 90.
-            manDescriptorLen = (ushort)((tmp & 0x00FF) / 2);
-            manStart = (ushort)((tmp & 0xFF00) >> 8);
-            manStart /= 2;
+            manStart = (ushort)((tmp & 0x00FF) / 2);
+            manDescriptorLen = (ushort)((tmp & 0xFF00) >> 8);
+            manDescriptorLen /= 2;
 
-            userAreaSize = (ushort)(manStart + manDescriptorLen + 1);
-            return userAreaSize;
+            userAreaStart = (ushort)(manStart + manDescriptorLen + 1);
+            return userAreaStart;
         }
 
         public virtual IAsyncOperation<ushort> EepromReadUserAreaAsync([WriteOnlyArray()] ushort[] data, ushort length)

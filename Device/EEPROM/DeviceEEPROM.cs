@@ -122,11 +122,11 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
                 throw new Exception("Device removed!");
             }
 
-            ushort deviceConfigDesc2 = await ReadWord(0x00c0);
+            ushort readC0 = await ReadWord(0x00c0);
            
-            ushort deviceConfigDesc = await ReadWord(0x0040);
+            ushort read40 = await ReadWord(0x0040);
 
-            ushort read00 = await ReadWord((0x0000));
+            ushort read00 = await ReadWord(0x0000);
 
             // The probe word 0x00c0 was written to offset 0x00c0; on a 64-word part that address
             // wraps to 0x00, on a 128-word part it wraps to 0x40, and a 256-word part keeps it
@@ -137,12 +137,12 @@ namespace CALVOLOR.D2xx.WinRT.Device.EEPROM
                 EepromType = EEPROM_TYPE.TYPE_46;
                 size = 64;
             }
-            else if (deviceConfigDesc == 0x00c0)
+            else if (read40 == 0x00c0)
             {
                 EepromType = EEPROM_TYPE.TYPE_56;
                 size = 128;
             }
-            else if (deviceConfigDesc2 == 0x00c0)
+            else if (readC0 == 0x00c0)
             {
                 EepromType = EEPROM_TYPE.TYPE_66;
                 size = 128;

@@ -40,8 +40,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
         protected override async Task<uint> GetEepromSize()
         {
             //Read EEPROM
-            uint size = await eeprom.GetEepromSize(0);
-            return size;
+            return await eeprom.GetEepromSize(0);
         }
 
         #endregion
@@ -73,9 +72,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
                 //If successfull set baud rate on the device
                 BaudRate = baudRate;
                 // SET_BAUD_RATE carries the divisor in wValue and wIndex. It has no data stage.
-                bool ret = await controlRequest.FtVendorRequest(UsbTransferDirection.Out,
+                return await controlRequest.FtVendorRequest(UsbTransferDirection.Out,
                     (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex, 0, null);
-                return ret;
             } ).AsAsyncOperation<bool>();
         }
 

@@ -554,13 +554,13 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232H
                 //
                 // find the start of the user area
                 //
-                ushort data = await FindUserAreaStart();
+                ushort userAreaStart = await FindUserAreaStart();
 
                 // The free space runs from the start returned by FindUserAreaStart to the
                 // next-to-last word, because the last word is not counted. For example, with 128
                 // words and a start of 100, the free space is 128 - 1 - 100 = 27 words, so the
                 // result is 75.
-                ushort EEPROM_Free_Size = (ushort)(eeprom.EepromSize - 1 - data);
+                ushort EEPROM_Free_Size = (ushort)(eeprom.EepromSize - 1 - userAreaStart);
                 result += EEPROM_Free_Size;
                 return result;
             }).AsAsyncOperation();
@@ -585,13 +585,13 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232H
                 }
 
 
-                ushort eeprom_size = await EepromGetUserAreaSizeAsync();
+                ushort userAreaSize = await EepromGetUserAreaSizeAsync();
 
                 // length is clamped to the user area size, so a longer request reads fewer words;
                 // the return value reports how many were actually read.
-                if (length > eeprom_size)
+                if (length > userAreaSize)
                 {
-                    length = eeprom_size;
+                    length = userAreaSize;
                 }
 
                 // The user area starts at word 16, right after the fixed configuration words 0 to
@@ -635,11 +635,11 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232H
 
                 ushort[] storage = new ushort[eeprom.EepromSize];
 
-                ushort eeprom_size = await EepromGetUserAreaSizeAsync();
+                ushort userAreaSize = await EepromGetUserAreaSizeAsync();
 
-                if (length > eeprom_size)
+                if (length > userAreaSize)
                 {
-                    length = eeprom_size;
+                    length = userAreaSize;
                 }
                 // The walk matches EepromReadUserAreaAsync: words 16 to 63 first, then the free
                 // space found by FindUserAreaStart, so a read after a write returns the same words

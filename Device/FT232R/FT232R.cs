@@ -87,9 +87,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
                 // BaudRate is recorded before the request is sent, so it holds the new value even
                 // when the control transfer fails.
                 BaudRate = baudRate;
-                bool result = await controlRequest.FtVendorRequest(
+                return await controlRequest.FtVendorRequest(
                     UsbTransferDirection.Out, (byte)VENDOR_REQUEST.SET_BAUD_RATE, wValue, wIndex);
-                return result;
             }
 
             return false;
@@ -169,7 +168,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
 
             // The latency timer is read first and set to 0x77 for the writes. It is restored
             // afterwards, so a write that throws leaves the timer at 0x77.
-            bool result = await SetLatencyTimerAsync(0x77);
+            await SetLatencyTimerAsync(0x77);
 
             for (offset = 0; offset < size; offset++)
             {   
@@ -184,9 +183,8 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232R
 
             status &= await EepromWriteWordAsync(offset, checksum);
 
-            // This result is overwritten and never checked, so a failed restore does not change
-            // the return value.
-            result = await SetLatencyTimerAsync(latencyTime);
+            // A failed restore does not change the return value.
+            await SetLatencyTimerAsync(latencyTime);
 
             return status;
         }
