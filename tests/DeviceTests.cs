@@ -16,7 +16,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void OpenLeaves9600Baud8N1AndCloseEndsCalls()
         {
-            using (var plugged = new Plugged(0x0600, "D1"))
+            using (var plugged = new Plugged(0x0600, "CLOSE"))
             {
                 var device = plugged.Open();
                 var channel = plugged.Chip.Channels[0];
@@ -43,7 +43,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [InlineData(0x0600, 1, 100u, false, 0x4138u, 0u)]          // no divisor within 3%: 9600 stays
         public void BaudRateSendsTheChipsDivisor(int bcdDevice, int channels, uint baudRate, bool accepted, uint value, uint index)
         {
-            using (var plugged = new Plugged((ushort)bcdDevice, "D2-" + bcdDevice + "-" + baudRate, channels, channels > 1 ? (ushort)0x6010 : (ushort)0x6001))
+            using (var plugged = new Plugged((ushort)bcdDevice, "BAUD-" + bcdDevice + "-" + baudRate, channels, channels > 1 ? (ushort)0x6010 : (ushort)0x6001))
             {
                 var device = plugged.Open();
                 Assert.Equal(accepted, Run(device.SetBaudRateAsync(baudRate)));
@@ -55,7 +55,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void DataCharacteristicsAndBreak()
         {
-            using (var plugged = new Plugged(0x0600, "D3"))
+            using (var plugged = new Plugged(0x0600, "FRAME"))
             {
                 var device = plugged.Open();
                 var channel = plugged.Chip.Channels[0];
@@ -72,7 +72,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void FlowControlRaisesItsLineOrSendsItsCharacters()
         {
-            using (var plugged = new Plugged(0x0600, "D4"))
+            using (var plugged = new Plugged(0x0600, "FLOW"))
             {
                 var device = plugged.Open();
                 var channel = plugged.Chip.Channels[0];
@@ -90,7 +90,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void ModemLinesShowInTheModemStatus()
         {
-            using (var plugged = new Plugged(0x0600, "D5"))
+            using (var plugged = new Plugged(0x0600, "MODEM"))
             {
                 var device = plugged.Open();
                 Assert.True(Run(device.SetRtsAsync()));
@@ -107,7 +107,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void LatencyTimerReadsBack()
         {
-            using (var plugged = new Plugged(0x0600, "D6"))
+            using (var plugged = new Plugged(0x0600, "LATENCY"))
             {
                 var device = plugged.Open();
                 Assert.True(Run(device.SetLatencyTimerAsync(5)));
@@ -118,7 +118,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void BitModeIsSetAndPinsRead()
         {
-            using (var plugged = new Plugged(0x0600, "D7"))
+            using (var plugged = new Plugged(0x0600, "BITMODE"))
             {
                 var device = plugged.Open();
                 Assert.True(Run(device.SetBitModeAsync(BitMode.ASYNC_BITBANG, 0xF0)));
@@ -138,7 +138,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [InlineData(0x1000, 1, 0, BitMode.MCU_HOST)]       // X series
         public void ChipsRefuseTheBitModesTheyLack(int bcdDevice, int channels, int channel, BitMode mode)
         {
-            using (var plugged = new Plugged((ushort)bcdDevice, "D7-" + bcdDevice, channels, channels > 1 ? (ushort)0x6010 : (ushort)0x6001))
+            using (var plugged = new Plugged((ushort)bcdDevice, "NOBITMODE-" + bcdDevice, channels, channels > 1 ? (ushort)0x6010 : (ushort)0x6001))
             {
                 var device = plugged.Open(channel);
                 Assert.False(Run(device.SetBitModeAsync(mode, 0xFF)));
@@ -149,7 +149,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void WrittenBytesReadBackInOrderAcrossPackets()
         {
-            using (var plugged = new Plugged(0x0600, "D8"))
+            using (var plugged = new Plugged(0x0600, "LOOP"))
             {
                 var device = plugged.Open();
                 var sent = Enumerable.Range(0, 200).Select(i => (byte)i).ToArray();
@@ -165,7 +165,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void ReadOfMoreThanArrivesGivesZeroAfterTheTimeout()
         {
-            using (var plugged = new Plugged(0x0600, "D8T"))
+            using (var plugged = new Plugged(0x0600, "TIMEOUT"))
             {
                 var device = plugged.Open();
                 Assert.True(device.SetTimeouts(300, 300));
@@ -180,7 +180,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void RxPurgeDropsQueuedData()
         {
-            using (var plugged = new Plugged(0x0600, "D8P"))
+            using (var plugged = new Plugged(0x0600, "PURGE"))
             {
                 var device = plugged.Open();
                 Run(device.WriteAsync(new byte[10], 10));
@@ -193,7 +193,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void RxPurgeOfAFullQueueDropsTheWaitingPackets()
         {
-            using (var plugged = new Plugged(0x0700, "D8F", 2, 0x6010))
+            using (var plugged = new Plugged(0x0700, "FULL", 2, 0x6010))
             {
                 var device = plugged.Open();
                 // 72 packets of 510 bytes: 64 fill the queue, one waits for room, seven wait in their slots.
@@ -212,7 +212,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void StoppedInTaskHoldsBytesUntilRestarted()
         {
-            using (var plugged = new Plugged(0x0600, "D9"))
+            using (var plugged = new Plugged(0x0600, "PAUSE"))
             {
                 var device = plugged.Open();
                 Assert.True(device.StopInTask());
@@ -227,7 +227,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void IsOpenChangesAreRaisedOnDeviceAndNode()
         {
-            using (var plugged = new Plugged(0x0600, "D10"))
+            using (var plugged = new Plugged(0x0600, "NOTIFY"))
             {
                 var node = plugged.Node(plugged.Chip.Channels[0]);
                 var heard = new List<string>();

@@ -104,7 +104,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [InlineData(0x1000)]
         public void ProgramThenReadBackEveryStoredField(int chipType, int words = 128)
         {
-            using (var plugged = Plug(chipType, "E2-" + chipType, words))
+            using (var plugged = Plug(chipType, "IMAGE-" + chipType, words))
             {
                 var device = plugged.Open();
                 plugged.Chip.Memory[79 % words] = 0x79;
@@ -125,7 +125,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void ReadRefusesABadChecksumAndProgramRefusesAnotherChipsData()
         {
-            using (var plugged = Plug(0x0600, "E2B"))
+            using (var plugged = Plug(0x0600, "CHECKSUM"))
             {
                 var device = plugged.Open();
                 Assert.False(Run(device.EepromProgramAsync(Data(0x1000))));
@@ -138,7 +138,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void WordsReadAndWrite()
         {
-            using (var plugged = Plug(0x0600, "E1"))
+            using (var plugged = Plug(0x0600, "WORDS"))
             {
                 var device = plugged.Open();
                 Assert.True(Run(device.EepromWriteWordAsync(0x20, 0x1234)));
@@ -151,8 +151,8 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [Fact]
         public void EraseBlanksTheMemoryButNotOnFt232R()
         {
-            using (var ft2232h = Plug(0x0700, "E3H"))
-            using (var ft232r = Plug(0x0600, "E3R"))
+            using (var ft2232h = Plug(0x0700, "ERASE"))
+            using (var ft232r = Plug(0x0600, "NOERASE"))
             {
                 var device = ft2232h.Open();
                 Assert.True(Run(device.EepromProgramAsync(Data(0x0700))));
@@ -169,7 +169,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [InlineData(0x0700, 34)]   // strings in words 77 to 91, one word apart, checksum in 127
         public void UserAreaFollowsTheStrings(int chipType, int size)
         {
-            using (var plugged = Plug(chipType, "E4-" + chipType))
+            using (var plugged = Plug(chipType, "USER-" + chipType))
             {
                 var device = plugged.Open();
                 var written = Data(chipType);
@@ -190,8 +190,8 @@ namespace CALVOLOR.D2xx.WinRT.Tests
         [InlineData(0x1000, 0x0000, 0x0001, 0xA5F0F5D1u)]
         public void ChipIdComesFromWords67And68(int chipType, int low, int high, uint id)
         {
-            using (var plugged = Plug(chipType, "E5-" + chipType))
-            using (var other = Plug(0x0700, "E5H"))
+            using (var plugged = Plug(chipType, "CHIPID-" + chipType))
+            using (var other = Plug(0x0700, "NOID"))
             {
                 plugged.Chip.Memory[67] = (ushort)low;
                 plugged.Chip.Memory[68] = (ushort)high;

@@ -18,7 +18,7 @@ namespace CALVOLOR.D2xx.WinRT.Tests
     [Collection("UsbBus")]
     public class UsbTests : IDisposable
     {
-        private readonly SimulatedChip chip = new SimulatedChip(0x0403, 0x60F0, 0x0600, "USB\\U", "Maker", "Direct", "U1", 1, 64);
+        private readonly SimulatedChip chip = new SimulatedChip(0x0403, 0x60F0, 0x0600, "USB\\U", "Maker", "Direct", "DIRECT", 1, 64);
         private readonly UsbDevice device;
 
         public UsbTests()

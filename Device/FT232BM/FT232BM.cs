@@ -93,7 +93,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232BM
 			{
 				// Only asynchronous bit-bang and mode 0 are sent to the device; every other mode
 				// returns false.
-				if (mode == BitMode.ASYNC_BITBANG || (uint)mode == 0)
+				if (mode == BitMode.ASYNC_BITBANG || mode == BitMode.RESET)
 				{
 					wValue |= (uint)mode << 8;
 					wValue |= (uint)(mask & 0xff);
