@@ -387,7 +387,7 @@ namespace CALVOLOR.D2xx.WinRT.Device
                 return false;
             }
             uint actualBaudRate = (uint)(clockRate / divisor);
-            double accuracy = Convert.ToDouble(actualBaudRate / Convert.ToDouble(baudRate));
+            double accuracy = actualBaudRate / (double)baudRate;
             if (accuracy <= 0.97 || accuracy >= 1.03)
             {
                 return false;
@@ -924,25 +924,23 @@ namespace CALVOLOR.D2xx.WinRT.Device
         /// </summary>
         protected void SetUSBConfig(IFT_EEPROM ee, ref ushort data)
         {
-            ushort ucBuf = 0, ucBuf1 = 0, usBuf = 0;
+            ushort attributes = 0, usBuf = 0;
 
-            ucBuf1 |= 0x80;			//Bus Powered
+            attributes |= 0x80;			//Bus Powered
 
             if (ee.RemoteWakeupEnable)
-                ucBuf1 |= 0x20;
+                attributes |= 0x20;
 
             if (ee.SelfPowered)
-                ucBuf1 |= 0x40;			//Self Powered
+                attributes |= 0x40;			//Self Powered
 
-            usBuf = Convert.ToUInt16(ee.MaxPower);
+            usBuf = ee.MaxPower;
 
             usBuf /= 2;
 
             usBuf <<= 8;
 
-            ucBuf = (ushort)(usBuf | ucBuf1);
-
-            data = ucBuf;
+            data = (ushort)(usBuf | attributes);
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
             }
             //calculate divisor
             double tmp = ((double)baseClock / baudRate);
-            double remainder = Convert.ToDouble(tmp) - (UInt32)tmp;
+            double remainder = tmp - (UInt32)tmp;
 
             // The fraction is rounded to the nearest step of 0, 1/8, 1/4 or 1/2. At 0.75 and above
             // it rounds up to the next whole divisor. The codes 0, 3, 2 and 1 name those steps.
@@ -144,17 +144,17 @@ namespace CALVOLOR.D2xx.WinRT.Device.FT232AM
             else if (remainder < 0.1875)
             {
                 subIntDivisor = 3;
-                tmp = (UInt32)tmp + Convert.ToDouble(0.125);
+                tmp = (UInt32)tmp + 0.125;
             }
             else if (remainder < 0.3125)
             {
                 subIntDivisor = 2;
-                tmp = (UInt32)tmp + Convert.ToDouble(0.25);
+                tmp = (UInt32)tmp + 0.25;
             }
             else if (remainder < 0.75)
             {
                 subIntDivisor = 1;
-                tmp = (UInt32)tmp + Convert.ToDouble(0.5);
+                tmp = (UInt32)tmp + 0.5;
             }
             else
             {
