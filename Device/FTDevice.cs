@@ -12,7 +12,6 @@ namespace CALVOLOR.D2xx.WinRT.Device
     using Device.EEPROM;
     using System.Runtime.InteropServices.WindowsRuntime;
     using System.Threading.Tasks;
-    using EEPROM;
 
     internal abstract class FTDevice : IFTDevice, INotifyPropertyChanged, IDisposable
     {
